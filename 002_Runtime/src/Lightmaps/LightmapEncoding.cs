@@ -1,0 +1,9 @@
+namespace RuntimeLightbaker.Bake
+{
+    public enum LightmapEncodingMode
+    {
+        AutoDetect,
+        RGBM,
+        FullHDR
+    }
+}

@@ -1,0 +1,8 @@
+namespace RuntimeLightbaker.Bake
+{
+    public enum EmitterBoundsType
+    {
+        MeshRenderer,
+        ClosestFit
+    }
+}
