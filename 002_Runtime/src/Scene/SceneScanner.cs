@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using RuntimeLightbaker.Bake;
 using RuntimeLightbaker.Materials;
-using RuntimeLightbaker.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -90,7 +90,7 @@ namespace RuntimeLightbaker.Bake {
 
         public void Refresh(RLBRenderSettings rs)
         {
-            _mode = rs != null ? rs.pacingMode : RLBRenderSettings.PacingMode.Closed;
+            _mode = rs != null ? rs.pacingMode : RLBRenderSettings.PacingMode.PerformanceProfileTier;
             _fixedTiles = Mathf.Clamp(rs != null ? rs.pacingFixedTiles : 8, MinTiles, MaxTiles);
         }
 

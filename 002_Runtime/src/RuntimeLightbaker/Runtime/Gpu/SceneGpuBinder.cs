@@ -82,7 +82,7 @@ namespace RuntimeLightbaker.Gpu
         /// Bind the scene data to each listed kernel of a compute shader;
         /// missing arrays get a 1x1 fallback.
         /// </summary>
-        public static void BindToCompute(SceneGpuData d, ComputeShader cs, int[] kernels)
+        public static void BindToCompute(SceneGpuData d, ComputeShader cs, params int[] kernels)
         {
             if (d == null || cs == null || kernels == null) return;
             BindCompute(cs, kernels, "_RLB_Verts", "_RLB_VertsParam", d.verts);

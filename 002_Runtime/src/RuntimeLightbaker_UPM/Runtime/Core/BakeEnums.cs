@@ -26,6 +26,8 @@ namespace RuntimeLightbaker
         LightmapVariantStripped,
         NoUV2,
         WasmOOM,
+        Unknown,
+        PrecisionFailure,
     }
 
     public enum BakePhase

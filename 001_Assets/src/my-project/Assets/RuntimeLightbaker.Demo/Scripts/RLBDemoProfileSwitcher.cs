@@ -165,7 +165,7 @@ namespace RuntimeLightbaker.Demo
         {
             if (p == null) return;
             bool on = progressiveModeToggle != null && progressiveModeToggle.isOn;
-            p.baselineProgressiveMode = on ? ReinjectMode.Every1s : ReinjectMode.Final;
+            p.baselineProgressiveMode = on ? ReinjectMode.Every1Second : ReinjectMode.WhenFinished;
         }
 
         // Instantiates one copy of the template per profile under the template's parent, labels it, and collects
