@@ -1,0 +1,140 @@
+// Stand-in for the Unity engine: ComputeShader (dispatch does nothing), ComputeBuffer and GraphicsBuffer (managed data).
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    public sealed class ComputeShader : Object
+    {
+        readonly Dictionary<string, int> _kernels = new Dictionary<string, int>();
+        internal readonly PropertyBag props = new PropertyBag();
+        internal readonly Dictionary<(int, int), object> kernelBindings = new Dictionary<(int, int), object>();
+
+        // The stand-in's own surface: no compute shader asset exists here, a test makes one with new.
+        public ComputeShader() { }
+
+        public int FindKernel(string name)
+        {
+            lock (_kernels)
+            {
+                if (!_kernels.TryGetValue(name, out int k)) { k = _kernels.Count; _kernels[name] = k; }
+                return k;
+            }
+        }
+
+        public bool HasKernel(string name) => true;
+        public bool IsSupported(int kernelIndex) => kernelIndex >= 0;
+
+        public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 8; y = 8; z = 1; }
+
+        public void SetFloat(string name, float val) => props.Set(Shader.PropertyToID(name), val);
+        public void SetFloat(int nameID, float val) => props.Set(nameID, val);
+        public void SetInt(string name, int val) => props.Set(Shader.PropertyToID(name), (float)val);
+        public void SetVector(string name, Vector4 val) => props.Set(Shader.PropertyToID(name), val);
+        public void SetVector(int nameID, Vector4 val) => props.Set(nameID, val);
+        public void SetVectorArray(string name, Vector4[] values) => props.Set(Shader.PropertyToID(name), values);
+        public void SetMatrix(string name, Matrix4x4 val) => props.Set(Shader.PropertyToID(name), val);
+        public void SetTexture(int kernelIndex, string name, Texture texture) => Bind(kernelIndex, Shader.PropertyToID(name), texture);
+        public void SetTexture(int kernelIndex, int nameID, Texture texture) => Bind(kernelIndex, nameID, texture);
+        public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
+        public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
+
+        void Bind(int kernel, int id, object value) { lock (kernelBindings) kernelBindings[(kernel, id)] = value; }
+
+        // No GPU: a dispatch runs nothing.
+        public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
+    }
+
+    // Shared managed storage of ComputeBuffer and GraphicsBuffer.
+    internal sealed class BufferData
+    {
+        public byte[] bytes;
+        public readonly int count, stride;
+
+        public BufferData(int count, int stride)
+        {
+            if (count <= 0 || stride <= 0) throw new ArgumentException("buffer count and stride must be positive");
+            this.count = count; this.stride = stride;
+            bytes = new byte[(long)count * stride];
+        }
+
+        static int ElementSize(Array a) => Marshal.SizeOf(a.GetType().GetElementType());
+
+        public void SetData(Array data, int managedStart, int bufferStart, int n)
+        {
+            if (bytes == null) throw new ObjectDisposedException("buffer");
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            int es = ElementSize(data);
+            long len = (long)n * es, dst = (long)bufferStart * es;
+            if (managedStart < 0 || managedStart + n > data.Length || dst + len > bytes.Length)
+                throw new ArgumentOutOfRangeException(nameof(data), "SetData: bad start or count");
+            var h = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try { Marshal.Copy(h.AddrOfPinnedObject() + managedStart * es, bytes, (int)dst, (int)len); }
+            finally { h.Free(); }
+        }
+
+        public void GetData(Array data, int managedStart, int bufferStart, int n)
+        {
+            if (bytes == null) throw new ObjectDisposedException("buffer");
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            int es = ElementSize(data);
+            long len = (long)n * es, src = (long)bufferStart * es;
+            if (managedStart < 0 || managedStart + n > data.Length || src + len > bytes.Length)
+                throw new ArgumentOutOfRangeException(nameof(data), "GetData: bad start or count");
+            var h = GCHandle.Alloc(data, GCHandleType.Pinned);
+            try { Marshal.Copy(bytes, (int)src, h.AddrOfPinnedObject() + managedStart * es, (int)len); }
+            finally { h.Free(); }
+        }
+
+        public int MaxElements(Array data) => (int)Math.Min(data.Length, bytes.LongLength / ElementSize(data));
+    }
+
+    public sealed class ComputeBuffer : IDisposable
+    {
+        BufferData _d;
+
+        public ComputeBuffer(int count, int stride) { _d = new BufferData(count, stride); }
+
+        public int count => _d?.count ?? 0;
+        public int stride => _d?.stride ?? 0;
+        public bool IsValid() => _d != null;
+        public void Release() { _d = null; }
+        public void Dispose() => Release();
+
+        public void SetData(Array data) => _d.SetData(data, 0, 0, _d.MaxElements(data));
+        public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
+            => _d.SetData(data, managedBufferStartIndex, computeBufferStartIndex, count);
+        public void GetData(Array data) => _d.GetData(data, 0, 0, _d.MaxElements(data));
+        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
+            => _d.GetData(data, managedBufferStartIndex, computeBufferStartIndex, count);
+    }
+
+    public sealed class GraphicsBuffer : IDisposable
+    {
+        [Flags]
+        public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
+
+        BufferData _d;
+        public Target target { get; }
+
+        public GraphicsBuffer(Target target, int count, int stride)
+        {
+            this.target = target;
+            _d = new BufferData(count, stride);
+        }
+
+        public int count => _d?.count ?? 0;
+        public int stride => _d?.stride ?? 0;
+        public bool IsValid() => _d != null;
+        public void Release() { _d = null; }
+        public void Dispose() => Release();
+
+        public void SetData(Array data) => _d.SetData(data, 0, 0, _d.MaxElements(data));
+        public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
+            => _d.SetData(data, managedBufferStartIndex, graphicsBufferStartIndex, count);
+        public void GetData(Array data) => _d.GetData(data, 0, 0, _d.MaxElements(data));
+        public void GetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
+            => _d.GetData(data, managedBufferStartIndex, graphicsBufferStartIndex, count);
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the Unity engine: the player-loop host's reset of the rendering statics.
+namespace UnityEngine
+{
+    public static partial class Host
+    {
+        static partial void ResetRendering()
+        {
+            LightmapSettings.Reset();
+            RenderSettings.Reset();
+            QualitySettings.Reset();
+            Rendering.GraphicsSettings.Reset();
+            RenderTexture.ResetStatics();
+            Shader.ResetGlobals();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Unity engine: ReflectionProbe (a render request renders nothing and finishes at once).
+namespace UnityEngine
+{
+    public sealed class ReflectionProbe : Behaviour
+    {
+        int _renders;
+
+        public int RenderProbe() => RenderProbe(null);
+        public int RenderProbe(RenderTexture targetTexture) => ++_renders;
+        public bool IsFinishedRendering(int renderId) => true;
+    }
+}
