@@ -11,6 +11,10 @@ namespace UnityEngine
             Rendering.GraphicsSettings.Reset();
             RenderTexture.ResetStatics();
             Shader.ResetGlobals();
+            SystemInfo.supportedRenderTargetCount = 8;
         }
+
+        // A device with fewer simultaneous render targets, for the capability checks.
+        public static void SetSupportedRenderTargetCount(int count) => SystemInfo.supportedRenderTargetCount = count;
     }
 }

@@ -15,7 +15,7 @@ namespace UnityEngine
         public static bool usesReversedZBuffer => true;
         public static bool supportsComputeShaders => true;
         public static bool supportsAsyncGPUReadback => true;
-        public static int supportedRenderTargetCount => 8;
+        public static int supportedRenderTargetCount { get; internal set; } = 8;
         public static int maxTextureSize => 16384;
         public static int maxTextureArraySlices => 2048;
         public static int maxComputeWorkGroupSize => 1024;
