@@ -319,7 +319,7 @@ namespace RuntimeLightbaker.Bake
                     for (int q = p + 1; q < 3; q++)
                     {
                         if (Math.Abs(a[p, q]) < 1e-18) continue;
-                        double theta = 0.5 * Math.Atan2(2 * a[p, q], a[p, p] - a[q, q]);
+                        double theta = 0.5 * Math.Atan2(2 * a[p, q], a[q, q] - a[p, p]);
                         double c = Math.Cos(theta), s = Math.Sin(theta);
                         for (int r = 0; r < 3; r++)
                         {
