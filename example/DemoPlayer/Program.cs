@@ -172,12 +172,18 @@ namespace DemoPlayer
             if (platform != null)
                 Console.WriteLine($"ui: {(platform.mobileContainer != null && platform.mobileContainer.activeSelf ? "mobile" : "desktop")} layout");
             var sel = RLBDemoSelectionOutline.Selected;
-            Console.WriteLine(sel != null ? $"selected: '{sel.name}' at {V(sel.transform.position)}, rotation {V(sel.transform.eulerAngles)}" : "selected: none");
+            var cam = Camera.main;
+            if (sel == null) Console.WriteLine("selected: none");
+            else
+            {
+                Vector3 screen = cam != null ? cam.WorldToScreenPoint(sel.transform.position) : Vector3.zero;
+                Console.WriteLine($"selected: '{sel.name}' at {V(sel.transform.position)}, rotation {V(sel.transform.eulerAngles)}, " +
+                                  $"pivot on screen ({screen.x:F0}, {screen.y:F0})");
+            }
             var hovered = RLBDemoSelectionOutline.Hovered;
             if (hovered != null) Console.WriteLine($"hovered: '{hovered.name}'");
             var clay = Object.FindFirstObjectByType<RLBDemoClayModeToggle>();
             if (clay != null) Console.WriteLine($"clay mode: {(clay.IsOn ? "on" : "off")}");
-            var cam = Camera.main;
             if (cam != null) Console.WriteLine($"camera: at {V(cam.transform.position)}");
         }
     }

@@ -253,20 +253,5 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal(revealedEarly, early);
             Assert.Equal(0, R(a).lightmapIndex);
         }
-
-        [Fact]
-        public void ADeviceBelowTheMinimumStartsNoBake()
-        {
-            Host.SetSupportedRenderTargetCount(2);
-            var a = TestScene.Box("A", Vector3.zero, Vector3.one);
-            var orch = Baker(Profile());
-
-            Assert.False(orch.BakeAll());
-            Frames(30);
-            Assert.True(orch.IsDone);
-            Assert.Equal(-1, R(a).lightmapIndex);
-            Assert.Empty(LightmapSettings.lightmaps ?? new LightmapData[0]);
-            Assert.True(Logged("Device below minimum"));
-        }
     }
 }

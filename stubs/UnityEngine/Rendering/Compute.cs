@@ -42,8 +42,12 @@ namespace UnityEngine
 
         void Bind(int kernel, int id, object value) { lock (kernelBindings) kernelBindings[(kernel, id)] = value; }
 
+        // The stand-in's own surface: a test sees each dispatch (kernel, thread groups x, y, z).
+        public event Action<int, int, int, int> Dispatched;
+
         // No GPU: a dispatch runs nothing.
-        public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
+        public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
+            => Dispatched?.Invoke(kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ);
     }
 
     // Shared managed storage of ComputeBuffer and GraphicsBuffer.

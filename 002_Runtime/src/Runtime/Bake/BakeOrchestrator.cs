@@ -48,8 +48,8 @@ namespace RuntimeLightbaker.Bake
         public bool CanRebakeNow => _current == null || _current.baselineDone;
         public float BaselineBakeProgress => _current == null || _current.baselineDone ? 1f : _current.BaselineProgress;
         public float RefinementBakeProgress => _current == null ? 1f : _current.baselineDone ? _current.RefinementProgress : 0f;
-        public int PendingBaselineRoots => _baselineQueue.Count;
-        public int PendingRefineRoots => _refineQueue.Count;
+        public int PendingBaselineRoots => _baselineQueue.FindAll(r => r.root != null).Count;
+        public int PendingRefineRoots => _refineQueue.FindAll(b => b.request.root != null).Count;
         public int SceneMutationVersion { get; private set; }
 
         private static readonly Vector2[] JitterTaps = { new Vector2(1f, 1f), new Vector2(-1f, 1f), new Vector2(1f, -1f), new Vector2(-1f, -1f) };
