@@ -175,7 +175,6 @@ namespace UnityEngine.Rendering
         }
         public void SetComputeTextureParam(ComputeShader cs, int kernelIndex, string name, RenderTargetIdentifier rt)
             => Add(cb => cs.SetTexture(kernelIndex, name, rt.Resolve(cb)));
-        public void SetComputeBufferParam(ComputeShader cs, int kernelIndex, string name, ComputeBuffer buffer) => Add(cb => cs.SetBuffer(kernelIndex, name, buffer));
         public void SetComputeBufferParam(ComputeShader cs, int kernelIndex, string name, GraphicsBuffer buffer) => Add(cb => cs.SetBuffer(kernelIndex, name, buffer));
         public void DispatchCompute(ComputeShader cs, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
             => Add(cb => cs.Dispatch(kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ));

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: ComputeShader (dispatch does nothing), ComputeBuffer and GraphicsBuffer (managed data).
+// Stand-in for the Unity engine: ComputeShader (dispatch does nothing) and GraphicsBuffer (managed data).
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -37,7 +37,6 @@ namespace UnityEngine
         public void SetMatrix(string name, Matrix4x4 val) => props.Set(Shader.PropertyToID(name), val);
         public void SetTexture(int kernelIndex, string name, Texture texture) => Bind(kernelIndex, Shader.PropertyToID(name), texture);
         public void SetTexture(int kernelIndex, int nameID, Texture texture) => Bind(kernelIndex, nameID, texture);
-        public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
 
         void Bind(int kernel, int id, object value) { lock (kernelBindings) kernelBindings[(kernel, id)] = value; }
@@ -50,7 +49,7 @@ namespace UnityEngine
             => Dispatched?.Invoke(kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ);
     }
 
-    // Shared managed storage of ComputeBuffer and GraphicsBuffer.
+    // Managed storage of a GraphicsBuffer.
     internal sealed class BufferData
     {
         public byte[] bytes;
@@ -92,26 +91,6 @@ namespace UnityEngine
         }
 
         public int MaxElements(Array data) => (int)Math.Min(data.Length, bytes.LongLength / ElementSize(data));
-    }
-
-    public sealed class ComputeBuffer : IDisposable
-    {
-        BufferData _d;
-
-        public ComputeBuffer(int count, int stride) { _d = new BufferData(count, stride); }
-
-        public int count => _d?.count ?? 0;
-        public int stride => _d?.stride ?? 0;
-        public bool IsValid() => _d != null;
-        public void Release() { _d = null; }
-        public void Dispose() => Release();
-
-        public void SetData(Array data) => _d.SetData(data, 0, 0, _d.MaxElements(data));
-        public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
-            => _d.SetData(data, managedBufferStartIndex, computeBufferStartIndex, count);
-        public void GetData(Array data) => _d.GetData(data, 0, 0, _d.MaxElements(data));
-        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
-            => _d.GetData(data, managedBufferStartIndex, computeBufferStartIndex, count);
     }
 
     public sealed class GraphicsBuffer : IDisposable

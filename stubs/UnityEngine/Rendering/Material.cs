@@ -148,8 +148,6 @@ namespace UnityEngine
         public void SetMatrix(int nameID, Matrix4x4 value) => props.Set(nameID, value);
         public void SetTexture(string name, Texture value) => props.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => props.Set(nameID, value);
-        public void SetBuffer(string name, ComputeBuffer value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetBuffer(string name, GraphicsBuffer value) => props.Set(Shader.PropertyToID(name), value);
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => props.GetFloat(nameID, Declared(nameID) is float f ? f : 0f);

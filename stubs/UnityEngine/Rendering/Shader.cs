@@ -67,8 +67,6 @@ namespace UnityEngine
         public static void SetGlobalTexture(string name, Texture value) => s_globals.Set(PropertyToID(name), value);
         public static void SetGlobalTexture(int nameID, Texture value) => s_globals.Set(nameID, value);
         public static void SetGlobalVectorArray(string name, Vector4[] values) => s_globals.Set(PropertyToID(name), (Vector4[])values?.Clone());
-        public static void SetGlobalBuffer(string name, ComputeBuffer value) => s_globals.Set(PropertyToID(name), value);
-        public static void SetGlobalBuffer(string name, GraphicsBuffer value) => s_globals.Set(PropertyToID(name), value);
 
         public static float GetGlobalFloat(string name) => s_globals.GetFloat(PropertyToID(name), 0f);
         public static float GetGlobalFloat(int nameID) => s_globals.GetFloat(nameID, 0f);
