@@ -6,7 +6,12 @@ namespace RuntimeLightbaker.Tests
     /// <summary>Base of every test: a fresh stand-in scene before and after each test.</summary>
     public abstract class SceneTest : IDisposable
     {
-        protected SceneTest() { Host.Reset(); }
+        protected SceneTest()
+        {
+            Host.Reset();
+            RuntimeLightbaker.Cache.MeshCacheReader.Initialize(false);
+            RuntimeLightbaker.Cache.MeshCacheReader.Release();
+        }
         public virtual void Dispose() { Host.Reset(); }
 
         protected static void Frames(int n, float dt = 1f / 60f)

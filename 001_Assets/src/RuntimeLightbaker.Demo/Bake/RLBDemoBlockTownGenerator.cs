@@ -198,7 +198,7 @@ namespace RuntimeLightbaker.Demo
         public void Clear()
         {
             for (var child = transform.Find(RootName); child != null; child = transform.Find(RootName))
-                DestroyGO(child.gameObject);
+                { child.SetParent(null, false); DestroyGO(child.gameObject); }
             _root = null;
         }
 

@@ -207,6 +207,7 @@ namespace RuntimeLightbaker.Bake
                     _refineQueue.Add(b);
                     _current = null;
                 }
+                if (_current == null) StartNext();
             }
             if (showLightmaps != _shown) ApplyShowLightmaps();
         }
