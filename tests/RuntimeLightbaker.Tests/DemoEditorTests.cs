@@ -20,7 +20,6 @@ namespace RuntimeLightbaker.Tests
 
         public override void Dispose()
         {
-            Host.SetScreenSize(1280, 720);
             base.Dispose();
             RLBDemoSelectionOutline.Clear();
         }

@@ -12,12 +12,7 @@ namespace RuntimeLightbaker.Tests
 {
     public class DemoTests : SceneTest
     {
-        readonly List<string> _log = new List<string>();
 
-        public DemoTests() { Application.logMessageReceived += OnLog; }
-        public override void Dispose() { Application.logMessageReceived -= OnLog; base.Dispose(); }
-        void OnLog(string message, string stack, LogType type) { lock (_log) _log.Add(message); }
-        int Logged(string part) { lock (_log) return _log.Count(m => m.Contains(part)); }
 
         static void Press(KeyCode key)
         {

@@ -12,10 +12,6 @@ namespace RuntimeLightbaker.Tests
 {
     public class LightGpuSceneTests : SceneTest
     {
-        readonly List<string> _errors = new List<string>();
-        public LightGpuSceneTests() { Application.logMessageReceived += OnLog; }
-        public override void Dispose() { Application.logMessageReceived -= OnLog; base.Dispose(); }
-        void OnLog(string m, string s, LogType t) { if (t == LogType.Error) _errors.Add(m); }
 
         static void Eq(Vector4 e, Vector4 a) => Assert.True((e - a).magnitude < 1e-3f, e + " != " + a);
 
@@ -195,11 +191,11 @@ namespace RuntimeLightbaker.Tests
             var d = Gpu(Statics());
             var mover = TestScene.Box("Mover", Vector3.up * 3, Vector3.one);
             SceneGpuBuilder.SetDynamicObjects(d, new DynamicObject[0]);
-            Assert.Contains(_errors, e => e.Contains("keepStaticCpu:true"));
+            Assert.Equal(1, Logged("keepStaticCpu:true"));
             Assert.Equal((48, -1), (d.vertCount, d.dynRoot));
             mover.GetComponent<MeshFilter>().sharedMesh.UploadMeshData(true);
             Assert.Null(DynamicObject.AcquireOnMainThread(SceneScanner.Scan(mover.transform)[0]));
-            Assert.Contains(_errors, e => e.Contains("is not Read/Write enabled"));
+            Assert.NotEqual(0, Logged("is not Read/Write enabled"));
         }
 
         [Fact]

@@ -9,11 +9,7 @@ namespace RuntimeLightbaker.Tests
 {
     public class LightTests : SceneTest
     {
-        readonly List<string> _warn = new List<string>();
-        public LightTests() { Application.logMessageReceived += OnLog; }
-        public override void Dispose() { Application.logMessageReceived -= OnLog; base.Dispose(); }
-        void OnLog(string m, string s, LogType t) { if (t != LogType.Log) _warn.Add(m); }
-        void Warned(string part) => Assert.Contains(_warn, w => w.Contains(part));
+        void Warned(string part) => Assert.NotEqual(0, Logged(part));
 
         static Light L(string n, LightType t, Vector3 p, LightmapBakeType m = LightmapBakeType.Baked)
         {

@@ -8,13 +8,6 @@ namespace RuntimeLightbaker.Tests
 {
     public class OrchestratorTests : SceneTest
     {
-        readonly List<string> _log = new List<string>();
-
-        public OrchestratorTests() { Application.logMessageReceived += OnLog; }
-        public override void Dispose() { Application.logMessageReceived -= OnLog; base.Dispose(); }
-        void OnLog(string message, string stack, LogType type) { lock (_log) _log.Add(message); }
-        bool Logged(string part) { lock (_log) return _log.Any(m => m.Contains(part)); }
-
         static LightbakeProfile Profile(int baseline = 2, int refinement = 2)
         {
             var p = ScriptableObject.CreateInstance<LightbakeProfile>();
@@ -142,18 +135,18 @@ namespace RuntimeLightbaker.Tests
             Frames(90);
             Assert.False(sun.enabled);
             Assert.True(orch.IsDone);
-            Assert.False(Logged("TRIGGER"));
+            Assert.Equal(0, Logged("TRIGGER"));
 
             a.transform.position += Vector3.right;
-            FramesUntil(() => Logged("BakeSelected"));
+            FramesUntil(() => Logged("BakeSelected") > 0);
             FramesUntil(() => orch.IsDone);
-            Assert.False(Logged("full BakeAll"));
+            Assert.Equal(0, Logged("full BakeAll"));
 
             var lamp = new GameObject("Lamp").AddComponent<Light>();
             lamp.type = LightType.Point;
             Frames(5);
             lamp.intensity = 3f;
-            FramesUntil(() => Logged("full BakeAll"));
+            FramesUntil(() => Logged("full BakeAll") > 0);
         }
 
         [Fact]
@@ -182,7 +175,7 @@ namespace RuntimeLightbaker.Tests
             Assert.True(orch.BakeAll(r => result = r));
             FramesUntil(() => result.HasValue);
             Assert.False(result.Value.passBRan);
-            Assert.False(Logged("Closed-loop pacing DISABLED"));
+            Assert.Equal(0, Logged("Closed-loop pacing DISABLED"));
 
             var settings = ScriptableObject.CreateInstance<RLBRenderSettings>();
             settings.pacingMode = RLBRenderSettings.PacingMode.FixedTilesPerFrame;
@@ -193,7 +186,7 @@ namespace RuntimeLightbaker.Tests
             FramesUntil(() => result.HasValue);
             Assert.True(result.Value.passBRan);
             Assert.Equal(1, result.Value.lightmapCount);
-            Assert.True(Logged("Closed-loop pacing DISABLED"));
+            Assert.Equal(1, Logged("Closed-loop pacing DISABLED"));
         }
 
         // A quad whose UV0 is a clean non-overlapping layout, and a cube whose six faces all share UV0.
@@ -227,8 +220,8 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal(copies ? 0 : -1, R(quad).lightmapIndex);
             Assert.Equal(copies, quad.GetComponent<MeshFilter>().sharedMesh.uv2.Length == 4);
             Assert.Equal(-1, R(cube).lightmapIndex);
-            Assert.Equal(copies, Logged("'Cube' has no UV2 and its UV0 can't stand in"));
-            Assert.Equal(mode == MissingLightmapUVHandling.GenerateAsync, Logged("no UV generator"));
+            Assert.Equal(copies, Logged("'Cube' has no UV2 and its UV0 can't stand in") > 0);
+            Assert.Equal(mode == MissingLightmapUVHandling.GenerateAsync, Logged("no UV generator") > 0);
         }
 
         [Theory]

@@ -23,7 +23,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
 namespace RuntimeLightbaker.Tests
 {
-    public class PassCapabilityTests : PassLogTest
+    public class PassCapabilityTests : SceneTest
     {
         [Fact]
         public void BakeStartRunsChecksAndFallsBackToFragmentPath()
@@ -35,7 +35,7 @@ namespace RuntimeLightbaker.Tests
             Frames(1);
             foreach (var m in new[] { "[RLBCOLOR] colorSpace=Linear, device=Vulkan", "MRT=8 (need >=4)", "=> OK", "Configure Project For Runtime Lightmaps",
                 "Compute gate: fragment fallback — compute kernel asset 'RLB_BakeAccumulateCompute' not found in Resources" })
-                Assert.Equal(1, Count(m));
+                Assert.Equal(1, Logged(m));
         }
 
         [Fact]
@@ -46,7 +46,7 @@ namespace RuntimeLightbaker.Tests
             var orch = new GameObject("Baker").AddComponent<BakeOrchestrator>();
             Frames(3);
             Assert.False(orch.BakeAll());
-            Assert.Equal((1, 1), (Count("Device below minimum for runtime baking: UnsupportedMRT"), Count("this device can't run the runtime bake")));
+            Assert.Equal((1, 1), (Logged("Device below minimum for runtime baking: UnsupportedMRT"), Logged("this device can't run the runtime bake")));
             Assert.Empty(LightmapSettings.lightmaps);
             Assert.False(CapabilitySelfTest.MeetsHardRequirements(out var why));
             Assert.StartsWith("only 3 simultaneous render targets", why);
@@ -59,7 +59,7 @@ namespace RuntimeLightbaker.Tests
             Assert.False(ComputeCapabilityGate.Run().usable);
             ComputeCapabilityGate.Run();
             ComputeCapabilityGate.Run(true);
-            Assert.Equal((1, 2), (Count("cached verdict — fragment fallback (compute kernel asset"), Count("Compute gate: fragment fallback")));
+            Assert.Equal((1, 2), (Logged("cached verdict — fragment fallback (compute kernel asset"), Logged("Compute gate: fragment fallback")));
         }
 
         [Fact]
@@ -68,7 +68,7 @@ namespace RuntimeLightbaker.Tests
             var r = WebGLReadbackHarness.Run();
             Assert.True(r.pass && r.rgba16fRoundTrip && r.hdrValuePreserved);
             Assert.Equal((2f, 0.5f, 8f), (r.readBack.r, r.readBack.g, r.readBack.b));
-            Assert.Empty(logs);
+            Assert.Equal(0, Logged());
         }
 
         [Fact]
@@ -76,9 +76,9 @@ namespace RuntimeLightbaker.Tests
         {
             var p = BakeRtFactory.ProbeFp32Mrt();
             Assert.Equal((true, false, BakeErrorCode.PrecisionFailure), (p.formatSupported, p.usable, p.error));
-            Assert.Equal(1, Count("the FP32 worldPos G-buffer is NOT usable here"));
+            Assert.Equal(1, Logged("the FP32 worldPos G-buffer is NOT usable here"));
             BakeRtFactory.ProbeFp32Mrt(false);
-            Assert.Single(logs);
+            Assert.Equal(1, Logged());
         }
 
         [Fact]
@@ -89,22 +89,22 @@ namespace RuntimeLightbaker.Tests
             Clear();
             const string ignored = "THE BAKED LIGHTMAPS WILL BE IGNORED", unread = "could NOT be read";
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
-            Assert.Empty(logs);
+            Assert.Equal(0, Logged());
             GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<HDRenderPipelineAsset>();
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
-            Assert.Equal(1, Count(unread));
+            Assert.Equal(1, Logged(unread));
             var gi = new GlobalIllumination();
             gi.enable.value = true;
             new GameObject("Vol").AddComponent<Volume>().sharedProfile = new PassVolumeProfile { components = { gi } };
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
-            Assert.Equal(1, Count(ignored));
+            Assert.Equal(1, Logged(ignored));
             gi.enable.overrideState = false;
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
             gi.enable.overrideState = true;
             HdrpBakedGiGuard.WarnIfBakedGiWillBeDiscarded();
-            Assert.Equal((2, 1), (Count(ignored), Count(unread)));
+            Assert.Equal((2, 1), (Logged(ignored), Logged(unread)));
             Clear();
         }
 
@@ -125,10 +125,10 @@ namespace RuntimeLightbaker.Tests
             var p = Object.Instantiate(old);
             Assert.Equal((wantBase, wantRefine), (p.baselineProfile, p.refinementProfile));
             bool legacy = baseFps != int.MinValue || refineFps != int.MinValue;
-            Assert.Equal(legacy ? 1 : 0, Count($"'Old(Clone)': Target FPS was migrated back to Performance Profile tiers (baseline -> {wantBase}, refinement -> {wantRefine})"));
+            Assert.Equal(legacy ? 1 : 0, Logged($"'Old(Clone)': Target FPS was migrated back to Performance Profile tiers (baseline -> {wantBase}, refinement -> {wantRefine})"));
             p.baselineProfile = PP.Background;
             Assert.Equal(PP.Background, Object.Instantiate(p).baselineProfile);
-            Assert.Equal(legacy ? 1 : 0, logs.Count);
+            Assert.Equal(legacy ? 1 : 0, Logged());
         }
     }
 }

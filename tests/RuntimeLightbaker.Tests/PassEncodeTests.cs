@@ -9,7 +9,7 @@ using M = RuntimeLightbaker.Bake.LightmapEncodingMode;
 
 namespace RuntimeLightbaker.Tests
 {
-    public class PassEncodeTests : PassLogTest
+    public class PassEncodeTests : SceneTest
     {
         public class PassUrpAsset : RenderPipelineAsset { }
 
@@ -63,9 +63,9 @@ namespace RuntimeLightbaker.Tests
             Assert.True(enc.EncodeInto(atlas, lm, -1f, false));
             Near(new Color(0f, 0f, 0f, 1f), lm.GetPixel(9, 4));
             Assert.False(enc.EncodeInto(atlas, new Texture2D(8, 8), 1f, false));
-            Assert.Equal(1, Count("EncodeInto: lightmap texture size mismatch"));
+            Assert.Equal(1, Logged("EncodeInto: lightmap texture size mismatch"));
             Assert.False(enc.Encode(null, 1f, out _, out _));
-            Assert.Equal(1, Count("LightmapEncoder.Encode: no accumulator"));
+            Assert.Equal(1, Logged("LightmapEncoder.Encode: no accumulator"));
             Assert.True(enc.EncodeConstant(4, new Color(3f, 2f, 1f, 0f), out var c, out _));
             Near(new Color(3f, 2f, 1f, 1f), c.GetPixel(3, 3));
             Assert.False(enc.EncodeConstant(0, Color.white, out _, out _));
@@ -102,7 +102,7 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal((2, LightmapsMode.CombinedDirectional), (LightmapSettings.lightmaps.Length, LightmapSettings.lightmapsMode));
             Assert.Same(c3, LightmapSettings.lightmaps[0].lightmapColor);
             Assert.Equal(-1, LightmapInjector.InjectAndLink(null, null, new Renderer[] { r1 }, null));
-            Assert.Equal((1, 1, 1), (r1.lightmapIndex, Count("'B' is marked Static"), Count("InjectAndLink: color texture is null")));
+            Assert.Equal((1, 1, 1), (r1.lightmapIndex, Logged("'B' is marked Static"), Logged("InjectAndLink: color texture is null")));
         }
 
         [Fact]
@@ -153,7 +153,7 @@ namespace RuntimeLightbaker.Tests
                 if (srp) GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<PassUrpAsset>();
                 var enc = new LightmapEncoder(false, false, true, mode);
                 Assert.Equal((scheme, decode, scale), (LightmapEncodingProbe.ActiveScheme, LightmapEncodingProbe.DecodeMultiplier, enc.DecodeRcp));
-                Assert.Equal(cfg == null ? 1 : 0, Count("Lightmap-encoding config NOT FOUND"));
+                Assert.Equal(cfg == null ? 1 : 0, Logged("Lightmap-encoding config NOT FOUND"));
                 Assert.True(enc.EncodeConstant(2, new Color(1f, 0.5f, 0f), out var c, out _));
                 Near(new Color(scale, scale * 0.5f, 0f, 1f), c.GetPixel(1, 1), 0.02f);
             }

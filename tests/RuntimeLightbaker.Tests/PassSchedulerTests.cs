@@ -8,16 +8,7 @@ using PP = RuntimeLightbaker.PerformanceProfile;
 
 namespace RuntimeLightbaker.Tests
 {
-    public abstract class PassLogTest : SceneTest
-    {
-        protected readonly List<string> logs = new List<string>();
-        protected PassLogTest() { Application.logMessageReceived += OnLog; }
-        void OnLog(string m, string s, LogType t) => logs.Add(t + ": " + m);
-        public override void Dispose() { Application.logMessageReceived -= OnLog; RlbLog.Verbose = false; base.Dispose(); }
-        protected int Count(string part) => logs.Count(l => l.Contains(part));
-    }
-
-    public class PassSchedulerTests : PassLogTest
+    public class PassSchedulerTests : SceneTest
     {
         // Records each batch as {maxBounces, passIndex, tiles}; an event as {-1, k, 0}.
         sealed class Rec : ITexelBakePass
@@ -119,7 +110,7 @@ namespace RuntimeLightbaker.Tests
             var s = Sched(rec, 2, 1, 1, new BakePacer(rs), 64);
             for (int i = 0; i < 3; i++) { Host.Frame(); s.Pump(); }
             Assert.Equal("1x5 1x5 1x5", rec.Seq);
-            Assert.Equal(1, Count("pacing DISABLED (Pacing Mode = Fixed Tiles Per Frame): 5 tiles/frame"));
+            Assert.Equal(1, Logged("pacing DISABLED (Pacing Mode = Fixed Tiles Per Frame): 5 tiles/frame"));
         }
 
         [Fact]
@@ -132,10 +123,10 @@ namespace RuntimeLightbaker.Tests
             int Step(float dt) { Host.Frame(dt); s.Pump(); return rec.b[^1][2]; }
             for (int i = 0; i < 12; i++) Assert.Equal(8, Step(1 / 60f));
             Assert.Equal(4, Step(0.5f));
-            Assert.Equal(1, Count("BACKOFF: a bake frame took 500 ms"));
+            Assert.Equal(1, Logged("BACKOFF: a bake frame took 500 ms"));
             for (int i = 0; i < 11; i++) Assert.Equal(4, Step(1 / 60f));
             Assert.Equal(1, Step(1.2f));
-            Assert.Equal(1, Count("EMERGENCY"));
+            Assert.Equal(1, Logged("EMERGENCY"));
             var after = Enumerable.Range(0, 60).Select(_ => Step(1 / 60f)).ToList();
             Assert.Equal((1, 8), (after[10], after[59]));
             s.RetargetFps(PP.LoadingScreen, 1, "test");
@@ -179,7 +170,7 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal(new[] { clr + ":8x8x1", clr + ":8x8x1", rst + ":8x8x1" }, d);
 
             Assert.False(new ComputeTexelBakePass(null, null).Ready);
-            Assert.Equal(1, Count("ComputeTexelBakePass: no compute shader"));
+            Assert.Equal(1, Logged("ComputeTexelBakePass: no compute shader"));
         }
     }
 }

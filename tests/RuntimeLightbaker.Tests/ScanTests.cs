@@ -15,17 +15,11 @@ namespace RuntimeLightbaker.Tests
 {
     public abstract class ScanBase : SceneTest
     {
-        readonly List<string> _logs = new List<string>();
         readonly string _root = Host.ResourcesRoot;
-        protected ScanBase() { Application.logMessageReceived += OnLog; }
-        void OnLog(string m, string s, LogType t) { lock (_logs) _logs.Add(m); }
-        protected int Logged(string part) { lock (_logs) return _logs.Count(l => l.Contains(part)); }
 
         public override void Dispose()
         {
-            Application.logMessageReceived -= OnLog;
             Host.ResourcesRoot = _root;
-            MeshCacheReader.Initialize(false); MeshCacheReader.Release();
             base.Dispose();
         }
 

@@ -1,18 +1,34 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RuntimeLightbaker.Tests
 {
-    /// <summary>Base of every test: a fresh stand-in scene before and after each test.</summary>
+    /// <summary>Base of every test: a fresh stand-in scene before and after each test, and the log in between.</summary>
     public abstract class SceneTest : IDisposable
     {
+        readonly List<string> _log = new List<string>();
+
         protected SceneTest()
         {
             Host.Reset();
             RuntimeLightbaker.Cache.MeshCacheReader.Initialize(false);
             RuntimeLightbaker.Cache.MeshCacheReader.Release();
+            Application.logMessageReceived += OnLog;
         }
-        public virtual void Dispose() { Host.Reset(); }
+
+        public virtual void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            RlbLog.Verbose = false;
+            Host.Reset();
+        }
+
+        void OnLog(string message, string stack, LogType type) { lock (_log) _log.Add(type + ": " + message); }
+
+        /// <summary>How many log messages ("Log: ", "Warning: " or "Error: " and the text) contain the part.</summary>
+        protected int Logged(string part = "") { lock (_log) return _log.Count(m => m.Contains(part)); }
 
         protected static void Frames(int n, float dt = 1f / 60f)
         {

@@ -110,6 +110,7 @@ namespace UnityEngine
             Input.s_Touches.Clear();
             Input.s_MousePosition = Vector3.zero;
             Input.s_PointerOverUI = false;
+            SetScreenSize(1280, 720);
         }
     }
 }
