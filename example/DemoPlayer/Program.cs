@@ -152,6 +152,10 @@ namespace DemoPlayer
                 Console.WriteLine($"bake: {(orch.IsDone ? "done" : "baking")}, baseline {orch.BaselineBakeProgress:P0}, refinement {orch.RefinementBakeProgress:P0}, " +
                                   $"pending roots: {orch.PendingBaselineRoots} baseline / {orch.PendingRefineRoots} refine, " +
                                   $"roots {orch.Roots.Count}, show lightmaps {orch.showLightmaps}");
+            var chunks = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .Where(t => t.parent == null && t.name.StartsWith("TownChunk_")).ToArray();
+            if (chunks.Length > 0)
+                Console.WriteLine($"chunks: {chunks.Length} ({chunks.Count(t => t.gameObject.activeSelf)} shown, {chunks.Count(t => !t.gameObject.activeSelf)} hidden)");
             var maps = LightmapSettings.lightmaps ?? new LightmapData[0];
             var renderers = Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
             Console.WriteLine($"lightmaps: {maps.Count(m => m != null && m.lightmapColor != null)} pages in {maps.Length} slots, " +
