@@ -11,17 +11,9 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal bool m_Destroying;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, true)
         {
             AttachRaw(new Transform());
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            if (components == null) return;
-            foreach (var t in components) AddComponent(t);
         }
 
         internal GameObject(string name, bool raw)
@@ -41,7 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
         public bool isStatic { get; set; }
@@ -116,22 +107,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (var c in m_Components)
-                if (!c.m_Destroyed && c is T t) results.Add(t);
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return default;
@@ -154,8 +129,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -170,8 +143,6 @@ namespace UnityEngine
             foreach (var child in m_Transform.m_Children)
                 child.m_GameObject.CollectInChildren(results, includeInactive);
         }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {

@@ -34,7 +34,6 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
         internal static readonly List<Touch> s_Touches = new List<Touch>();
         internal static Vector3 s_MousePosition;
-        internal static bool s_PointerOverUI;
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
@@ -85,9 +84,6 @@ namespace UnityEngine
             if (touches != null) Input.s_Touches.AddRange(touches);
         }
 
-        // EventSystem.IsPointerOverGameObject() answers this.
-        public static void SetPointerOverUI(bool over) => Input.s_PointerOverUI = over;
-
         static partial void ClearInputEdges()
         {
             Input.s_Down.Clear();
@@ -109,7 +105,6 @@ namespace UnityEngine
             Input.s_Up.Clear();
             Input.s_Touches.Clear();
             Input.s_MousePosition = Vector3.zero;
-            Input.s_PointerOverUI = false;
             SetScreenSize(1280, 720);
         }
     }

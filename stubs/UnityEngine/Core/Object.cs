@@ -29,8 +29,6 @@ namespace UnityEngine
         public bool Equals(EntityId other) => m_Id == other.m_Id;
         public override bool Equals(object obj) => obj is EntityId e && e.m_Id == m_Id;
         public override int GetHashCode() => m_Id;
-        public static bool operator ==(EntityId a, EntityId b) => a.m_Id == b.m_Id;
-        public static bool operator !=(EntityId a, EntityId b) => a.m_Id != b.m_Id;
         public override string ToString() => m_Id.ToString();
     }
 
@@ -61,7 +59,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => m_InstanceID;
         public EntityId GetEntityId() => new EntityId(m_InstanceID);
 
         public override int GetHashCode() => m_InstanceID;
@@ -104,11 +101,8 @@ namespace UnityEngine
         }
 
         // ---- instantiation ----
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
 
         // ---- finding ----
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

@@ -23,18 +23,6 @@ namespace UnityEngine
         public int xMax { get => Math.Max(m_XMin, m_XMin + m_Width); set => m_Width = value - m_XMin; }
         public int yMax { get => Math.Max(m_YMin, m_YMin + m_Height); set => m_Height = value - m_YMin; }
 
-        public Vector2Int position { get => new Vector2Int(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
-        public Vector2Int size { get => new Vector2Int(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
-
-        public bool Contains(Vector2Int position) =>
-            position.x >= xMin && position.y >= yMin && position.x < xMax && position.y < yMax;
-
-        public bool Overlaps(RectInt other) =>
-            other.xMin < xMax && other.xMax > xMin && other.yMin < yMax && other.yMax > yMin;
-
-        public static bool operator ==(RectInt lhs, RectInt rhs) => lhs.Equals(rhs);
-        public static bool operator !=(RectInt lhs, RectInt rhs) => !lhs.Equals(rhs);
-
         public bool Equals(RectInt other) => m_XMin == other.m_XMin && m_YMin == other.m_YMin && m_Width == other.m_Width && m_Height == other.m_Height;
         public override bool Equals(object other) => other is RectInt r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);

@@ -1,6 +1,4 @@
-// Stand-in for the Unity engine: Camera (perspective / orthographic projection from its settings and transform; Render draws nothing).
-using System.Collections.Generic;
-
+// Stand-in for the Unity engine: Camera (perspective / orthographic projection from its settings and transform).
 namespace UnityEngine
 {
     public sealed class Camera : Behaviour
@@ -12,11 +10,7 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
         // The first enabled camera tagged "MainCamera" on an active GameObject.
@@ -32,17 +26,6 @@ namespace UnityEngine
 
         // Only set while a camera renders; no camera renders here.
         public static Camera current => null;
-
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var list = new List<Camera>();
-                foreach (var c in Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID))
-                    if (c != null && c.isActiveAndEnabled) list.Add(c);
-                return list.ToArray();
-            }
-        }
 
         public Rect pixelRect
         {
@@ -118,11 +101,6 @@ namespace UnityEngine
             return new Vector3(nx * t * aspect * z, ny * t * z, -z);
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-            => cameraToWorldMatrix.MultiplyPoint3x4(ViewportToCamera(position.x, position.y, position.z));
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         // The ray starts on the near plane.
         public Ray ViewportPointToRay(Vector3 position)
         {
@@ -133,7 +111,5 @@ namespace UnityEngine
         }
 
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
-        public void Render() { }
     }
 }

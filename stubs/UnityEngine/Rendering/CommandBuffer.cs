@@ -10,18 +10,12 @@ namespace UnityEngine.Rendering
         readonly int _nameID;
         readonly Texture _tex;
 
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { _type = type; _nameID = -1; _tex = null; }
-        public RenderTargetIdentifier(int nameID) { _type = BuiltinRenderTextureType.PropertyName; _nameID = nameID; _tex = null; }
-        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
         public RenderTargetIdentifier(Texture tex)
         {
             _type = tex is RenderTexture ? BuiltinRenderTextureType.RenderTexture : BuiltinRenderTextureType.BindableTexture;
             _nameID = -1; _tex = tex;
         }
 
-        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
         public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
 
         // The texture this identifies when the buffer runs (null = the back buffer / nothing).
@@ -41,8 +35,6 @@ namespace UnityEngine.Rendering
             => _type == other._type && _nameID == other._nameID && ReferenceEquals(_tex, other._tex);
         public override bool Equals(object obj) => obj is RenderTargetIdentifier o && Equals(o);
         public override int GetHashCode() => HashCode.Combine(_type, _nameID, _tex);
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
         public override string ToString() => $"Type {_type} NameID {_nameID} Texture {(_tex != null ? _tex.name : "null")}";
     }
 
@@ -93,12 +85,8 @@ namespace UnityEngine.Rendering
         // ---- targets ----
         public void SetRenderTarget(RenderTargetIdentifier rt)
             => Add(cb => cb._targets = One(AsRT(rt.Resolve(cb))));
-        public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel)
-            => Add(cb => cb._targets = One(AsRT(rt.Resolve(cb))));
         public void SetRenderTarget(RenderTargetIdentifier rt, RenderBufferLoadAction loadAction, RenderBufferStoreAction storeAction)
             => Add(cb => cb._targets = One(AsRT(rt.Resolve(cb))));
-        public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth)
-            => Add(cb => cb._targets = One(AsRT(color.Resolve(cb))));
         public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth)
         {
             var copy = colors != null ? (RenderTargetIdentifier[])colors.Clone() : new RenderTargetIdentifier[0];
@@ -134,19 +122,9 @@ namespace UnityEngine.Rendering
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { }
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) { }
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount) { }
-        public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount) { }
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount, MaterialPropertyBlock properties) { }
 
         // ---- copies ----
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest)
-            => Add(cb => Graphics.BlitTo(source.Resolve(cb), AsRT(dest.Resolve(cb)), false));
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat)
-            => Add(cb => Graphics.BlitTo(source.Resolve(cb), AsRT(dest.Resolve(cb)), false));
-        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass)
-            => Add(cb => Graphics.BlitTo(source.Resolve(cb), AsRT(dest.Resolve(cb)), false));
-
-        public void CopyTexture(RenderTargetIdentifier src, RenderTargetIdentifier dst)
-            => Add(cb => Graphics.CopyTexture(src.Resolve(cb), dst.Resolve(cb)));
         public void CopyTexture(RenderTargetIdentifier src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
                                 RenderTargetIdentifier dst, int dstElement, int dstMip, int dstX, int dstY)
             => Add(cb => Graphics.CopyTexture(src.Resolve(cb), srcElement, srcMip, srcX, srcY, srcWidth, srcHeight,
@@ -154,19 +132,10 @@ namespace UnityEngine.Rendering
 
         // ---- globals (applied when the buffer runs) ----
         public void SetGlobalFloat(string name, float value) => Add(cb => Shader.SetGlobalFloat(name, value));
-        public void SetGlobalFloat(int nameID, float value) => Add(cb => Shader.SetGlobalFloat(nameID, value));
-        public void SetGlobalInt(string name, int value) => Add(cb => Shader.SetGlobalInt(name, value));
         public void SetGlobalVector(string name, Vector4 value) => Add(cb => Shader.SetGlobalVector(name, value));
-        public void SetGlobalVector(int nameID, Vector4 value) => Add(cb => Shader.SetGlobalVector(nameID, value));
-        public void SetGlobalColor(string name, Color value) => Add(cb => Shader.SetGlobalColor(name, value));
         public void SetGlobalColor(int nameID, Color value) => Add(cb => Shader.SetGlobalColor(nameID, value));
-        public void SetGlobalMatrix(string name, Matrix4x4 value) => Add(cb => Shader.SetGlobalMatrix(name, value));
-        public void SetGlobalTexture(string name, RenderTargetIdentifier value) => Add(cb => Shader.SetGlobalTexture(name, value.Resolve(cb)));
-        public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Add(cb => Shader.SetGlobalTexture(nameID, value.Resolve(cb)));
 
         // ---- compute (parameters are set when the buffer runs; dispatches do nothing) ----
-        public void SetComputeFloatParam(ComputeShader cs, string name, float val) => Add(cb => cs.SetFloat(name, val));
-        public void SetComputeIntParam(ComputeShader cs, string name, int val) => Add(cb => cs.SetInt(name, val));
         public void SetComputeVectorParam(ComputeShader cs, string name, Vector4 val) => Add(cb => cs.SetVector(name, val));
         public void SetComputeVectorArrayParam(ComputeShader cs, string name, Vector4[] values)
         {

@@ -23,20 +23,14 @@ namespace UnityEngine
             }
         }
 
-        public bool HasKernel(string name) => true;
         public bool IsSupported(int kernelIndex) => kernelIndex >= 0;
 
         public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 8; y = 8; z = 1; }
 
         public void SetFloat(string name, float val) => props.Set(Shader.PropertyToID(name), val);
-        public void SetFloat(int nameID, float val) => props.Set(nameID, val);
-        public void SetInt(string name, int val) => props.Set(Shader.PropertyToID(name), (float)val);
         public void SetVector(string name, Vector4 val) => props.Set(Shader.PropertyToID(name), val);
-        public void SetVector(int nameID, Vector4 val) => props.Set(nameID, val);
         public void SetVectorArray(string name, Vector4[] values) => props.Set(Shader.PropertyToID(name), values);
-        public void SetMatrix(string name, Matrix4x4 val) => props.Set(Shader.PropertyToID(name), val);
         public void SetTexture(int kernelIndex, string name, Texture texture) => Bind(kernelIndex, Shader.PropertyToID(name), texture);
-        public void SetTexture(int kernelIndex, int nameID, Texture texture) => Bind(kernelIndex, nameID, texture);
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
 
         void Bind(int kernel, int id, object value) { lock (kernelBindings) kernelBindings[(kernel, id)] = value; }
@@ -53,12 +47,10 @@ namespace UnityEngine
     internal sealed class BufferData
     {
         public byte[] bytes;
-        public readonly int count, stride;
 
         public BufferData(int count, int stride)
         {
             if (count <= 0 || stride <= 0) throw new ArgumentException("buffer count and stride must be positive");
-            this.count = count; this.stride = stride;
             bytes = new byte[(long)count * stride];
         }
 
@@ -107,17 +99,10 @@ namespace UnityEngine
             _d = new BufferData(count, stride);
         }
 
-        public int count => _d?.count ?? 0;
-        public int stride => _d?.stride ?? 0;
-        public bool IsValid() => _d != null;
         public void Release() { _d = null; }
         public void Dispose() => Release();
 
         public void SetData(Array data) => _d.SetData(data, 0, 0, _d.MaxElements(data));
-        public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
-            => _d.SetData(data, managedBufferStartIndex, graphicsBufferStartIndex, count);
         public void GetData(Array data) => _d.GetData(data, 0, 0, _d.MaxElements(data));
-        public void GetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
-            => _d.GetData(data, managedBufferStartIndex, graphicsBufferStartIndex, count);
     }
 }

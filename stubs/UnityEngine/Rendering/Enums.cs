@@ -27,13 +27,10 @@ namespace UnityEngine
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4, Pyramid = 5, Box = 6, Tube = 7 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
     public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
-    public enum MixedLightingMode { IndirectOnly = 0, Shadowmask = 2, Subtractive = 1 }
     public enum LightmapsMode { NonDirectional = 0, CombinedDirectional = 1 }
 
     [Flags]
     public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
-
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 }
 
 namespace UnityEngine.Rendering
@@ -53,8 +50,6 @@ namespace UnityEngine.Rendering
         Position = 0, Normal = 1, Tangent = 2, Color = 3, TexCoord0 = 4, TexCoord1 = 5, TexCoord2 = 6, TexCoord3 = 7,
         TexCoord4 = 8, TexCoord5 = 9, TexCoord6 = 10, TexCoord7 = 11, BlendWeight = 12, BlendIndices = 13
     }
-
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 
     public enum RenderBufferLoadAction { Load = 0, Clear = 1, DontCare = 2 }
     public enum RenderBufferStoreAction { Store = 0, Resolve = 1, StoreAndResolve = 2, DontCare = 3 }

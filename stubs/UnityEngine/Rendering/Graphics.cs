@@ -8,11 +8,6 @@ namespace UnityEngine
         // ---- copies ----
         public static void CopyTexture(Texture src, Texture dst) => CopyElement(src, 0, dst, 0, true);
         public static void CopyTexture(Texture src, int srcElement, Texture dst, int dstElement) => CopyElement(src, srcElement, dst, dstElement, true);
-        public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
-        {
-            if (srcMip != 0 || dstMip != 0) return;
-            CopyElement(src, srcElement, dst, dstElement, true);
-        }
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
                                        Texture dst, int dstElement, int dstMip, int dstX, int dstY)
@@ -52,9 +47,6 @@ namespace UnityEngine
         // ---- blits: the material's shader does not run; the source is copied (resampled to the target size) ----
         public static void Blit(Texture source, RenderTexture dest) => BlitTo(source, dest, true);
         public static void Blit(Texture source, RenderTexture dest, Material mat) => BlitTo(source, dest, true);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => BlitTo(source, dest, true);
-        public static void Blit(Texture source, Material mat) => BlitTo(source, RenderTexture.active, true);
-        public static void Blit(Texture source, Material mat, int pass) => BlitTo(source, RenderTexture.active, true);
 
         internal static void BlitTo(Texture source, RenderTexture dest, bool setActive)
         {
@@ -68,8 +60,6 @@ namespace UnityEngine
 
         // ---- render targets ----
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
-        public static void SetRenderTarget(RenderTexture rt, int mipLevel) => RenderTexture.active = rt;
-        public static void SetRenderTarget(RenderBuffer colorBuffer, RenderBuffer depthBuffer) => RenderTexture.active = colorBuffer.rt;
 
         public static void SetRenderTarget(RenderBuffer[] colorBuffers, RenderBuffer depthBuffer)
         {
@@ -82,9 +72,6 @@ namespace UnityEngine
 
         // ---- draws: no shader runs here ----
         public static void DrawProceduralNow(MeshTopology topology, int vertexCount, int instanceCount = 1) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix, int materialIndex) { }
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
 
         public static void ExecuteCommandBuffer(CommandBuffer buffer)
         {
@@ -106,13 +93,9 @@ namespace UnityEngine
                 if (rt != null) rt.Plane(0)?.Fill(backgroundColor);
         }
 
-        public static bool invertCulling { get; set; }
-        public static bool sRGBWrite { get; set; }
-
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadOrtho() { }
-        public static void LoadProjectionMatrix(Matrix4x4 mat) { }
         public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
@@ -120,8 +103,6 @@ namespace UnityEngine
         public static void Vertex(Vector3 v) { }
         public static void TexCoord2(float x, float y) { }
         public static void Color(Color c) { }
-        public static void Viewport(Rect pixelRect) { }
-        public static void Flush() { }
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture) => proj;
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
         public int probeOcclusionLightIndex;
         public int occlusionMaskChannel;
         public LightmapBakeType lightmapBakeType;
-        public MixedLightingMode mixedLightingMode;
         public bool isBaked;
     }
 
@@ -25,8 +24,6 @@ namespace UnityEngine
         public float spotAngle { get; set; } = 30f;
         public float innerSpotAngle { get; set; } = 21.80208f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
         public float colorTemperature { get; set; } = 6570f;
         public bool useColorTemperature { get; set; }
         public Vector2 areaSize { get; set; } = new Vector2(1f, 1f);

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public Texture2D lightmapColor { get; set; }
         public Texture2D lightmapDir { get; set; }
-        public Texture2D shadowMask { get; set; }
     }
 
     public static class LightmapSettings
@@ -39,7 +38,6 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
         public static float ambientIntensity { get; set; }
         public static AmbientMode ambientMode { get; set; }
         public static DefaultReflectionMode defaultReflectionMode { get; set; }

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> _values = new Dictionary<int, object>();
 
-        public int Count { get { lock (_values) return _values.Count; } }
         public void Set(int id, object v) { lock (_values) _values[id] = v; }
         public bool Has(int id) { lock (_values) return _values.ContainsKey(id); }
         public void Clear() { lock (_values) _values.Clear(); }
@@ -57,7 +56,6 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 GetMatrix(int id, Matrix4x4 def) => TryGet(id, out var v) && v is Matrix4x4 m ? m : def;
         public Texture GetTexture(int id) => TryGet(id, out var v) ? v as Texture : null;
     }
 
@@ -101,20 +99,6 @@ namespace UnityEngine
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
-        public int passCount => 1;
-
-        public Color color
-        {
-            get => GetColor(Info != null ? Info.mainColor : "_Color");
-            set => SetColor(Info != null ? Info.mainColor : "_Color", value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture(Info != null ? Info.mainTexture : "_MainTex");
-            set => SetTexture(Info != null ? Info.mainTexture : "_MainTex", value);
-        }
-
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public bool HasProperty(int nameID)
@@ -139,19 +123,15 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => props.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => props.Set(nameID, value);
         public void SetInt(string name, int value) => props.Set(Shader.PropertyToID(name), (float)value);
-        public void SetInt(int nameID, int value) => props.Set(nameID, (float)value);
         public void SetColor(string name, Color value) => props.Set(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => props.Set(nameID, value);
         public void SetVector(string name, Vector4 value) => props.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => props.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => props.Set(nameID, value);
         public void SetTexture(string name, Texture value) => props.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => props.Set(nameID, value);
 
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => props.GetFloat(nameID, Declared(nameID) is float f ? f : 0f);
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => props.GetColor(nameID, Declared(nameID) is Color c ? c : new Color(0f, 0f, 0f, 0f));
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
@@ -161,26 +141,12 @@ namespace UnityEngine
             var def = d is Color c ? new Vector4(c.r, c.g, c.b, c.a) : Vector4.zero;
             return props.GetVector(nameID, def);
         }
-        public Matrix4x4 GetMatrix(string name) => props.GetMatrix(Shader.PropertyToID(name), Matrix4x4.identity);
         public Texture GetTexture(string name) => props.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => props.GetTexture(nameID);
 
         public Vector2 GetTextureScale(string name)
             => _st.TryGetValue(Shader.PropertyToID(name), out var v) ? new Vector2(v.x, v.y) : new Vector2(1f, 1f);
         public Vector2 GetTextureOffset(string name)
             => _st.TryGetValue(Shader.PropertyToID(name), out var v) ? new Vector2(v.z, v.w) : new Vector2(0f, 0f);
-        public void SetTextureScale(string name, Vector2 value)
-        {
-            int id = Shader.PropertyToID(name);
-            var v = _st.TryGetValue(id, out var o) ? o : new Vector4(1f, 1f, 0f, 0f);
-            _st[id] = new Vector4(value.x, value.y, v.z, v.w);
-        }
-        public void SetTextureOffset(string name, Vector2 value)
-        {
-            int id = Shader.PropertyToID(name);
-            var v = _st.TryGetValue(id, out var o) ? o : new Vector4(1f, 1f, 0f, 0f);
-            _st[id] = new Vector4(v.x, v.y, value.x, value.y);
-        }
 
         public void EnableKeyword(string keyword) { lock (_keywords) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { lock (_keywords) _keywords.Remove(keyword); }
@@ -202,8 +168,6 @@ namespace UnityEngine
         // No shader runs: a pass is always "ready".
         public bool SetPass(int pass) => _shader != null;
 
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => defaultValue;
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             if (mat == null) return;
@@ -217,25 +181,8 @@ namespace UnityEngine
     {
         internal readonly PropertyBag props = new PropertyBag();
 
-        public bool isEmpty => props.Count == 0;
-        public void Clear() => props.Clear();
-
         public void SetFloat(string name, float value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => props.Set(nameID, value);
-        public void SetColor(string name, Color value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => props.Set(nameID, value);
         public void SetVector(string name, Vector4 value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => props.Set(nameID, value);
         public void SetTexture(string name, Texture value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => props.Set(nameID, value);
-
-        public float GetFloat(string name) => props.GetFloat(Shader.PropertyToID(name), 0f);
-        public float GetFloat(int nameID) => props.GetFloat(nameID, 0f);
-        public Color GetColor(string name) => props.GetColor(Shader.PropertyToID(name), new Color(0f, 0f, 0f, 0f));
-        public Color GetColor(int nameID) => props.GetColor(nameID, new Color(0f, 0f, 0f, 0f));
-        public Vector4 GetVector(string name) => props.GetVector(Shader.PropertyToID(name), Vector4.zero);
-        public Vector4 GetVector(int nameID) => props.GetVector(nameID, Vector4.zero);
-        public Texture GetTexture(string name) => props.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => props.GetTexture(nameID);
     }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         Vector3[] _vertices = new Vector3[0];
         Vector3[] _normals;
-        Vector4[] _tangents;
-        Color[] _colors;
         Vector2[][] _uvs = new Vector2[8][];
         List<int[]> _subMeshes = new List<int[]> { new int[0] };
         Bounds _bounds;
@@ -19,7 +17,6 @@ namespace UnityEngine
         public Mesh() { name = string.Empty; }
 
         public bool isReadable => _readable;
-        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public int vertexCount => _vertices.Length;
         public Bounds bounds { get => _bounds; set => _bounds = value; }
 
@@ -41,7 +38,7 @@ namespace UnityEngine
                 var v = value ?? new Vector3[0];
                 if (v.Length != _vertices.Length)
                 {
-                    Resize(ref _normals, v.Length); Resize(ref _tangents, v.Length); Resize(ref _colors, v.Length);
+                    Resize(ref _normals, v.Length);
                     for (int i = 0; i < 8; i++) Resize(ref _uvs[i], v.Length);
                 }
                 _vertices = Copy(v);
@@ -70,38 +67,11 @@ namespace UnityEngine
             set { if (Accept(value, "normals", out var s)) _normals = s; }
         }
 
-        public Vector4[] tangents
-        {
-            get => CanRead("tangents") ? Copy(_tangents) : new Vector4[0];
-            set { if (Accept(value, "tangents", out var s)) _tangents = s; }
-        }
-
-        public Color[] colors
-        {
-            get => CanRead("colors") ? Copy(_colors) : new Color[0];
-            set { if (Accept(value, "colors", out var s)) _colors = s; }
-        }
-
         Vector2[] GetUV(int ch) => CanRead("uv") ? Copy(_uvs[ch]) : new Vector2[0];
         void SetUV(int ch, Vector2[] uv) { if (Accept(uv, "uv", out var s)) _uvs[ch] = s; }
 
         public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
         public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
-        public Vector2[] uv5 { get => GetUV(4); set => SetUV(4, value); }
-        public Vector2[] uv6 { get => GetUV(5); set => SetUV(5, value); }
-        public Vector2[] uv7 { get => GetUV(6); set => SetUV(6, value); }
-        public Vector2[] uv8 { get => GetUV(7); set => SetUV(7, value); }
-
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs);
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs?.ToArray());
-
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            uvs.Clear();
-            uvs.AddRange(GetUV(channel));
-        }
 
         public bool HasVertexAttribute(VertexAttribute attr)
         {
@@ -109,8 +79,6 @@ namespace UnityEngine
             {
                 case VertexAttribute.Position: return _vertices.Length > 0;
                 case VertexAttribute.Normal: return _normals != null;
-                case VertexAttribute.Tangent: return _tangents != null;
-                case VertexAttribute.Color: return _colors != null;
                 case VertexAttribute.TexCoord0: case VertexAttribute.TexCoord1: case VertexAttribute.TexCoord2: case VertexAttribute.TexCoord3:
                 case VertexAttribute.TexCoord4: case VertexAttribute.TexCoord5: case VertexAttribute.TexCoord6: case VertexAttribute.TexCoord7:
                     return _uvs[attr - VertexAttribute.TexCoord0] != null;
@@ -168,19 +136,12 @@ namespace UnityEngine
             return CanRead("triangles") ? Copy(_subMeshes[submesh]) : new int[0];
         }
 
-        public int[] GetIndices(int submesh)
-        {
-            CheckSubmesh(submesh);
-            return CanRead("indices") ? Copy(_subMeshes[submesh]) : new int[0];
-        }
-
         public uint GetIndexCount(int submesh)
         {
             CheckSubmesh(submesh);
             return (uint)_subMeshes[submesh].Length;
         }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
         {
@@ -215,54 +176,10 @@ namespace UnityEngine
             _bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        // Area-weighted face normals summed per vertex index.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            foreach (var t in _subMeshes)
-            {
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 a = _vertices[t[i]], b = _vertices[t[i + 1]], c = _vertices[t[i + 2]];
-                    Vector3 fn = Vector3.Cross(b - a, c - a);
-                    n[t[i]] += fn; n[t[i + 1]] += fn; n[t[i + 2]] += fn;
-                }
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
-
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
-        {
-            _vertices = new Vector3[0];
-            _normals = null; _tangents = null; _colors = null;
-            _uvs = new Vector2[8][];
-            _subMeshes = new List<int[]> { new int[0] };
-            _bounds = new Bounds(Vector3.zero, Vector3.zero);
-        }
-
-        public void MarkDynamic() { }
-
         // Uploading with markNoLongerReadable drops the CPU copy: the mesh can no longer be read.
         public void UploadMeshData(bool markNoLongerReadable)
         {
             if (markNoLongerReadable) _readable = false;
-        }
-
-        internal Mesh CloneMesh()
-        {
-            var m = new Mesh();
-            m._vertices = Copy(_vertices);
-            m._normals = (Vector3[])_normals?.Clone();
-            m._tangents = (Vector4[])_tangents?.Clone();
-            m._colors = (Color[])_colors?.Clone();
-            for (int i = 0; i < 8; i++) m._uvs[i] = (Vector2[])_uvs[i]?.Clone();
-            m._subMeshes = new List<int[]>();
-            foreach (var s in _subMeshes) m._subMeshes.Add(Copy(s));
-            m._bounds = _bounds;
-            m.indexFormat = indexFormat;
-            return m;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: ReflectionProbe (a render request renders nothing and finishes at once).
+// Stand-in for the Unity engine: ReflectionProbe (a render request renders nothing).
 namespace UnityEngine
 {
     public sealed class ReflectionProbe : Behaviour
@@ -7,6 +7,5 @@ namespace UnityEngine
 
         public int RenderProbe() => RenderProbe(null);
         public int RenderProbe(RenderTexture targetTexture) => ++_renders;
-        public bool IsFinishedRendering(int renderId) => true;
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine
         public TextureDimension dimension;
         public bool sRGB, useMipMap, autoGenerateMips, enableRandomWrite, bindMS;
 
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat) : this(width, height, colorFormat, 0) { }
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
             : this(width, height, colorFormat, depthBufferBits, 1) { }
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits, int mipCount)
@@ -44,8 +42,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) : this(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depth)) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
             : this(new RenderTextureDescriptor(width, height, format, depth)) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            : this(Describe(width, height, depth, format, readWrite)) { }
 
         static RenderTextureDescriptor Describe(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -79,16 +75,9 @@ namespace UnityEngine
             return base.Plane(element);
         }
 
-        public RenderTextureDescriptor descriptor => _desc;
-        public RenderTextureFormat format { get => _desc.colorFormat; set { _desc.colorFormat = value; NewPlanes(); } }
-        public int depth { get => _desc.depthBufferBits; set => _desc.depthBufferBits = value; }
         public override GraphicsFormat graphicsFormat => _desc.graphicsFormat;
-        public bool enableRandomWrite { get => _desc.enableRandomWrite; set => _desc.enableRandomWrite = value; }
         public bool useMipMap { get => _desc.useMipMap; set => _desc.useMipMap = value; }
-        public bool autoGenerateMips { get => _desc.autoGenerateMips; set => _desc.autoGenerateMips = value; }
         public int antiAliasing { get => _desc.msaaSamples; set => _desc.msaaSamples = value < 1 ? 1 : value; }
-        public override TextureDimension dimension => _desc.dimension;
-        public override int mipmapCount => _desc.useMipMap ? MipCount(m_Width, m_Height) : 1;
         public override bool isReadable => false;
 
         public RenderBuffer colorBuffer => new RenderBuffer { rt = this };
@@ -100,8 +89,6 @@ namespace UnityEngine
             _created = true;
             return true;
         }
-
-        public bool IsCreated() => _created;
 
         // Frees the "GPU" memory: the contents are gone; the texture is recreated when used again.
         public void Release()
@@ -138,20 +125,8 @@ namespace UnityEngine
         static readonly List<RenderTexture> s_freeTemps = new List<RenderTexture>();
         static readonly HashSet<RenderTexture> s_usedTemps = new HashSet<RenderTexture>();
 
-        public static RenderTexture GetTemporary(int width, int height)
-            => GetTemporary(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, 0));
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
-            => GetTemporary(new RenderTextureDescriptor(width, height, RenderTextureFormat.Default, depthBuffer));
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
-            => GetTemporary(new RenderTextureDescriptor(width, height, format, depthBuffer));
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             => GetTemporary(Describe(width, height, depthBuffer, format, readWrite));
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
-        {
-            var d = Describe(width, height, depthBuffer, format, readWrite);
-            d.msaaSamples = antiAliasing;
-            return GetTemporary(d);
-        }
 
         public static RenderTexture GetTemporary(RenderTextureDescriptor desc)
         {

@@ -32,9 +32,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isSupported => true;
         public int renderQueue => info.renderQueue;
-        public int maximumLOD { get; set; } = -1;
 
         public static int PropertyToID(string name)
         {
@@ -55,31 +53,14 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(string name, float value) => s_globals.Set(PropertyToID(name), value);
-        public static void SetGlobalFloat(int nameID, float value) => s_globals.Set(nameID, value);
-        public static void SetGlobalInt(string name, int value) => s_globals.Set(PropertyToID(name), (float)value);
-        public static void SetGlobalInt(int nameID, int value) => s_globals.Set(nameID, (float)value);
         public static void SetGlobalVector(string name, Vector4 value) => s_globals.Set(PropertyToID(name), value);
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_globals.Set(nameID, value);
-        public static void SetGlobalColor(string name, Color value) => s_globals.Set(PropertyToID(name), value);
         public static void SetGlobalColor(int nameID, Color value) => s_globals.Set(nameID, value);
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => s_globals.Set(PropertyToID(name), value);
-        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => s_globals.Set(nameID, value);
         public static void SetGlobalTexture(string name, Texture value) => s_globals.Set(PropertyToID(name), value);
-        public static void SetGlobalTexture(int nameID, Texture value) => s_globals.Set(nameID, value);
-        public static void SetGlobalVectorArray(string name, Vector4[] values) => s_globals.Set(PropertyToID(name), (Vector4[])values?.Clone());
 
         public static float GetGlobalFloat(string name) => s_globals.GetFloat(PropertyToID(name), 0f);
-        public static float GetGlobalFloat(int nameID) => s_globals.GetFloat(nameID, 0f);
-        public static int GetGlobalInt(string name) => (int)s_globals.GetFloat(PropertyToID(name), 0f);
         public static Vector4 GetGlobalVector(string name) => s_globals.GetVector(PropertyToID(name), Vector4.zero);
-        public static Color GetGlobalColor(string name) => s_globals.GetColor(PropertyToID(name), new Color(0f, 0f, 0f, 0f));
-        public static Matrix4x4 GetGlobalMatrix(string name) => s_globals.GetMatrix(PropertyToID(name), Matrix4x4.identity);
         public static Texture GetGlobalTexture(string name) => s_globals.GetTexture(PropertyToID(name));
         public static Texture GetGlobalTexture(int nameID) => s_globals.GetTexture(nameID);
-
-        public static void EnableKeyword(string keyword) { lock (s_globalKeywords) s_globalKeywords.Add(keyword); }
-        public static void DisableKeyword(string keyword) { lock (s_globalKeywords) s_globalKeywords.Remove(keyword); }
-        public static bool IsKeywordEnabled(string keyword) { lock (s_globalKeywords) return s_globalKeywords.Contains(keyword); }
 
         internal static void ResetGlobals()
         {
@@ -94,7 +75,6 @@ namespace UnityEngine
     {
         public bool known;
         public int renderQueue = 2000;
-        public string mainColor = "_Color", mainTexture = "_MainTex";
         public readonly Dictionary<string, object> props = new Dictionary<string, object>();
 
         static readonly Color White = new Color(1f, 1f, 1f, 1f);
@@ -119,7 +99,7 @@ namespace UnityEngine
                      .Add("_UVSec", 0f).Add("_Mode", 0f).Add("_SrcBlend", 1f).Add("_DstBlend", 0f).Add("_ZWrite", 1f);
                     break;
                 case "Universal Render Pipeline/Lit":
-                    s.known = true; s.mainColor = "_BaseColor"; s.mainTexture = "_BaseMap";
+                    s.known = true;
                     s.Add("_WorkflowMode", 1f).Add("_BaseMap", null).Add("_BaseColor", White).Add("_Cutoff", 0.5f)
                      .Add("_Smoothness", 0.5f).Add("_SmoothnessTextureChannel", 0f).Add("_Metallic", 0f).Add("_MetallicGlossMap", null)
                      .Add("_SpecColor", new Color(0.2f, 0.2f, 0.2f, 1f)).Add("_SpecGlossMap", null)
@@ -135,7 +115,7 @@ namespace UnityEngine
                      .Add("_MainTex", null).Add("_Color", White).Add("_GlossMapScale", 0f).Add("_Glossiness", 0f).Add("_GlossyReflections", 0f);
                     break;
                 case "HDRP/Lit":
-                    s.known = true; s.mainColor = "_BaseColor"; s.mainTexture = "_BaseColorMap";
+                    s.known = true;
                     s.Add("_BaseColor", White).Add("_BaseColorMap", null).Add("_Metallic", 0f).Add("_Smoothness", 0.5f)
                      .Add("_MaskMap", null).Add("_NormalMap", null).Add("_NormalScale", 1f)
                      .Add("_EmissiveColor", Black).Add("_EmissiveColorMap", null).Add("_EmissiveIntensity", 1f)

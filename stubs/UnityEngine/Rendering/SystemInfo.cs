@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: SystemInfo reporting a capable desktop GPU (Vulkan, compute, 8 MRT, float formats, RT copies).
-using System;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -9,26 +8,16 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
         public static string graphicsDeviceName => "Stand-in GPU";
         public static string graphicsDeviceVersion => "Vulkan 1.3.0 [stand-in]";
-        public static int graphicsMemorySize => 8192;
         public static int graphicsShaderLevel => 50;
         public static bool graphicsUVStartsAtTop => true;
-        public static bool usesReversedZBuffer => true;
         public static bool supportsComputeShaders => true;
         public static bool supportsAsyncGPUReadback => true;
         public static int supportedRenderTargetCount { get; internal set; } = 8;
         public static int maxTextureSize => 16384;
         public static int maxTextureArraySlices => 2048;
-        public static int maxComputeWorkGroupSize => 1024;
-        public static int maxComputeWorkGroupSizeX => 1024;
-        public static int maxComputeWorkGroupSizeY => 1024;
-        public static int maxComputeWorkGroupSizeZ => 64;
         public static CopyTextureSupport copyTextureSupport =>
             CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes
             | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 16384;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string deviceModel => "Stand-in PC";
 
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
         public static bool SupportsRandomWriteOnRenderTextureFormat(RenderTextureFormat format) => true;

@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -16,21 +15,11 @@ namespace UnityEngine
         public virtual int height => m_Height;
         public virtual FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public virtual TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
-        public virtual TextureDimension dimension => TextureDimension.Tex2D;
         public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
-        public virtual int mipmapCount => 1;
         public virtual bool isReadable => true;
 
         // The "GPU" pixels of one array element / slice (0 for plain textures).
         internal virtual PixelPlane Plane(int element) => element >= 0 && element < planes.Length ? planes[element] : null;
-
-        internal static int MipCount(int w, int h)
-        {
-            int n = 1, m = Math.Max(w, h);
-            while (m > 1) { m >>= 1; n++; }
-            return n;
-        }
 
         protected internal override void OnDestroyInternal()
         {
@@ -42,25 +31,23 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         TextureFormat _format;
-        bool _mipChain, _linear, _readable = true;
+        bool _linear, _readable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            Init(width, height, textureFormat, mipChain, linear);
+            Init(width, height, textureFormat, linear);
         }
 
-        void Init(int w, int h, TextureFormat fmt, bool mipChain, bool linear)
+        void Init(int w, int h, TextureFormat fmt, bool linear)
         {
             if (w <= 0 || h <= 0) throw new ArgumentException("Texture2D: width and height must be positive");
-            m_Width = w; m_Height = h; _format = fmt; _mipChain = mipChain; _linear = linear;
+            m_Width = w; m_Height = h; _format = fmt; _linear = linear;
             PixelFormats.Describe(fmt, out var precision, out var channels);
             planes = new[] { new PixelPlane(w, h, precision, channels, new Color(0f, 0f, 0f, 0f)) };
         }
 
-        public TextureFormat format => _format;
-        public override int mipmapCount => _mipChain ? MipCount(m_Width, m_Height) : 1;
         public override bool isReadable => _readable;
         public override GraphicsFormat graphicsFormat => GraphicsFormatUtility.GetGraphicsFormat(_format, !_linear);
 
@@ -84,11 +71,7 @@ namespace UnityEngine
 
         PixelPlane P => planes.Length > 0 ? planes[0] : throw new NullReferenceException("Texture2D was destroyed");
 
-        public void SetPixel(int x, int y, Color color) { CheckReadable(); P.Set(x, y, color); }
-        public void SetPixel(int x, int y, Color color, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, color); }
-
         public Color GetPixel(int x, int y) { CheckReadable(); return P.Get(x, y); }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
 
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int miplevel)
@@ -96,13 +79,6 @@ namespace UnityEngine
             CheckReadable();
             if (miplevel != 0) return;
             WriteBlock(P, 0, 0, m_Width, m_Height, colors);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors) => SetPixels(x, y, blockWidth, blockHeight, colors, 0);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
-        {
-            CheckReadable();
-            if (miplevel != 0) return;
-            WriteBlock(P, x, y, blockWidth, blockHeight, colors);
         }
 
         internal static void WriteBlock(PixelPlane p, int x, int y, int w, int h, Color[] colors)
@@ -127,8 +103,6 @@ namespace UnityEngine
 
         public Color[] GetPixels() => GetPixels(0);
         public Color[] GetPixels(int miplevel) { CheckReadable(); return ReadBlock(P, 0, 0, m_Width, m_Height); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight) { CheckReadable(); return ReadBlock(P, x, y, blockWidth, blockHeight); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
 
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
@@ -148,53 +122,28 @@ namespace UnityEngine
             P.CopyRegion(rt.Plane(0), sx, sy, w, h, destX, destY);
         }
 
-        public byte[] GetRawTextureData() { CheckReadable(); return PixelFormats.Encode(P, _format); }
-
         public NativeArray<T> GetRawTextureData<T>() where T : struct
         {
             CheckReadable();
             var bytes = PixelFormats.Encode(P, _format);
             return new NativeArray<T>(MemoryMarshal.Cast<byte, T>(bytes).ToArray());
         }
-
-        public void LoadRawTextureData(byte[] data)
-        {
-            CheckReadable();
-            if (data == null || data.Length < m_Width * m_Height * PixelFormats.BytesPerPixel(_format))
-                throw new InvalidOperationException("LoadRawTextureData: not enough data provided (will result in overread).");
-            PixelFormats.Decode(P, _format, data);
-        }
-
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
-        {
-            CheckReadable();
-            if (mipLevel != 0) return;
-            PixelFormats.Decode(P, _format, MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data, sourceDataStartIndex, data.Length - sourceDataStartIndex)));
-        }
     }
 
     public sealed class Texture2DArray : Texture
     {
         TextureFormat _format;
-        bool _mipChain, _linear, _readable = true;
-        int _depth;
-
-        public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
-            : this(width, height, depth, textureFormat, mipChain, false) { }
+        bool _linear, _readable = true;
 
         public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width <= 0 || height <= 0 || depth <= 0) throw new ArgumentException("Texture2DArray: width, height and depth must be positive");
-            m_Width = width; m_Height = height; _depth = depth; _format = textureFormat; _mipChain = mipChain; _linear = linear;
+            m_Width = width; m_Height = height; _format = textureFormat; _linear = linear;
             PixelFormats.Describe(textureFormat, out var precision, out var channels);
             planes = new PixelPlane[depth];
             for (int i = 0; i < depth; i++) planes[i] = new PixelPlane(width, height, precision, channels, new Color(0f, 0f, 0f, 0f));
         }
 
-        public int depth => _depth;
-        public TextureFormat format => _format;
-        public override TextureDimension dimension => TextureDimension.Tex2DArray;
-        public override int mipmapCount => _mipChain ? MipCount(m_Width, m_Height) : 1;
         public override bool isReadable => _readable;
         public override GraphicsFormat graphicsFormat => GraphicsFormatUtility.GetGraphicsFormat(_format, !_linear);
 
@@ -209,19 +158,11 @@ namespace UnityEngine
             return planes[arrayElement];
         }
 
-        public void SetPixels(Color[] colors, int arrayElement) => SetPixels(colors, arrayElement, 0);
         public void SetPixels(Color[] colors, int arrayElement, int miplevel)
         {
             CheckReadable();
             if (miplevel != 0) return;
             Texture2D.WriteBlock(Element(arrayElement), 0, 0, m_Width, m_Height, colors);
-        }
-
-        public Color[] GetPixels(int arrayElement) => GetPixels(arrayElement, 0);
-        public Color[] GetPixels(int arrayElement, int miplevel)
-        {
-            CheckReadable();
-            return Texture2D.ReadBlock(Element(arrayElement), 0, 0, m_Width, m_Height);
         }
 
         public void SetPixelData<T>(T[] data, int mipLevel, int element, int sourceDataStartIndex = 0) where T : struct
@@ -234,8 +175,6 @@ namespace UnityEngine
         public void SetPixelData<T>(NativeArray<T> data, int mipLevel, int element, int sourceDataStartIndex = 0) where T : struct
             => SetPixelData(data.Items, mipLevel, element, sourceDataStartIndex);
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();

@@ -13,8 +13,8 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current => s_Enabled.Count > 0 ? s_Enabled[0] : null;
 
-        // Host.SetPointerOverUI sets the answer.
-        public bool IsPointerOverGameObject() => Input.s_PointerOverUI;
+        // No UI is drawn, so the pointer is never over it.
+        public bool IsPointerOverGameObject() => false;
 
         void OnEnable() { if (!s_Enabled.Contains(this)) s_Enabled.Add(this); }
         void OnDisable() => s_Enabled.Remove(this);

@@ -19,14 +19,12 @@ namespace UnityEngine.Events
 
         internal void Add(Delegate d) { if (d != null) Calls.Add(d); }
         internal void Remove(Delegate d) => Calls.RemoveAll(x => x.Equals(d));
-        public void RemoveAllListeners() => Calls.Clear();
     }
 
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
