@@ -143,7 +143,7 @@ namespace UnityEngine
                         if (typeof(Delegate).IsAssignableFrom(f.FieldType) && !engine) continue;
                         if (!engine)
                         {
-                            if (f.IsInitOnly || f.IsNotSerialized) continue;
+                            if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                             if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                         }
                         list.Add(f);
@@ -165,7 +165,7 @@ namespace UnityEngine
         {
             if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return false;
             if (t.Assembly == typeof(object).Assembly) return false;
-            return t.GetCustomAttribute<SerializableAttribute>() != null || (t.Attributes & TypeAttributes.Serializable) != 0;
+            return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static object CopyValue(object value, Dictionary<Object, Object> map, int depth)
