@@ -102,6 +102,7 @@ namespace UnityEngine
         // Copy a region of src into this plane (with this plane's precision).
         public void CopyRegion(PixelPlane src, int sx, int sy, int w, int h, int dx, int dy)
         {
+            if (src.data == null && data == null && Quantize(src.fill).Equals(fill)) return;   // one colour onto the same colour
             if (src.data == null && sx == 0 && sy == 0 && dx == 0 && dy == 0
                 && w >= width && h >= height && src.width >= width && src.height >= height)
             {
