@@ -340,8 +340,9 @@ namespace RuntimeLightbaker.Bake
             {
                 bool wasBaseline = !b.baselineDone;
                 b.scheduler.Pump();
+                bool baselineEnded = wasBaseline && b.baselineDone;
                 ReinjectMode mode = b.baselineDone ? profile.refinementProgressiveMode : profile.baselineProgressiveMode;
-                if (wasBaseline != !b.baselineDone)
+                if (baselineEnded)
                     b.nextPublish = Time.realtimeSinceStartup + (int)mode;
                 else if (mode != ReinjectMode.WhenFinished && Time.realtimeSinceStartup >= b.nextPublish && !b.scheduler.Converged)
                 {
@@ -349,7 +350,7 @@ namespace RuntimeLightbaker.Bake
                     Publish(b, profile, rs, false, b.baselineDone ? b.RefinementProgress : 0f);
                 }
                 // The bake yields itself at the end of its baseline so that queued roots can take over.
-                yield return wasBaseline && b.baselineDone ? (object)b : null;
+                yield return baselineEnded ? (object)b : null;
             }
             Publish(b, profile, rs, true, 1f);
             RefreshProbes(profile, true);
