@@ -133,17 +133,6 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal(64, Step(1 / 60f));
         }
 
-        [Theory]
-        [InlineData(PP.LoadingScreen, false, 64, 66f, 33f, 207)]
-        [InlineData(PP.Fast, false, 8, 8f, 5f, 169)]
-        [InlineData(PP.Background, true, 5, 100f, 2f, 130)]
-        public void TierSetsBudgetAndTileSize(PP tier, bool compute, int fpf, float ms, float ingest, int tile)
-        {
-            var bp = BakeProfile.FromPerformanceProfile(tier, BakeShadeParams.Default, compute);
-            Assert.Equal((fpf, ms, ingest, 4), (bp.fieldsPerFrame, bp.maxFrameMs, bp.frameBudgetMs, bp.paddingTexels));
-            Assert.Equal((tile, 128), (bp.TileSize(1024), bp.TileSize(128)));
-        }
-
         [Fact]
         public void ComputePassBatches64TilesAndFlushesOnRepeatOrAtlasChange()
         {

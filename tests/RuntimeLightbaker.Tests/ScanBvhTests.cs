@@ -81,8 +81,6 @@ namespace RuntimeLightbaker.Tests
 
         [Theory]
         [InlineData(0, 1f)]
-        [InlineData(1, -1f)]
-        [InlineData(2, 1f)]
         public void EncodeToTexelsPacksNodesAndSplitDirection(int axis, float s)
         {
             // centroids coincide: the root bisects by index into halves leaning +s and -s

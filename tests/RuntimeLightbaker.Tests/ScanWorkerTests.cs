@@ -22,7 +22,8 @@ namespace RuntimeLightbaker.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void SchedulerCompletesOnMainThreadSkipsFailedJob(bool parallel)
+        // The worker pool skips a failed job's completion; the coroutine scheduler treats it as finished.
+        public void SchedulerCompletesOnMainThreadAndFailedJobsPerBackend(bool parallel)
         {
             using (IBakeJobScheduler s = parallel ? BakeSchedulers.Create(workerCount: 1) : new CoroutineJobScheduler())
             {
@@ -37,9 +38,10 @@ namespace RuntimeLightbaker.Tests
                 Assert.Empty(done);
 
                 var sw = Stopwatch.StartNew();
-                while (done.Count < 2 && sw.ElapsedMilliseconds < 10000) { s.Pump(2f); Thread.Sleep(1); }
+                var expected = parallel ? new[] { "a@main", "d" } : new[] { "a@main", "b", "d" };
+                while (done.Count < expected.Length && sw.ElapsedMilliseconds < 10000) { s.Pump(2f); Thread.Sleep(1); }
                 s.Pump(2f);
-                Assert.Equal(new[] { "a@main", "d" }, done.OrderBy(x => x));
+                Assert.Equal(expected, done.OrderBy(x => x));
                 Assert.Equal(1, Logged("job failed"));
                 Assert.Equal(1, Logged("] completion"));
             }

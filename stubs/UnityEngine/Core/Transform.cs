@@ -97,6 +97,14 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
+        // True when this transform is the parent or lies under it.
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t != null; t = t.m_Parent)
+                if (t == parent) return true;
+            return false;
+        }
+
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == m_Parent) return;

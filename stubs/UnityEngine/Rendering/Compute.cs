@@ -8,8 +8,6 @@ namespace UnityEngine
     public sealed class ComputeShader : Object
     {
         readonly Dictionary<string, int> _kernels = new Dictionary<string, int>();
-        internal readonly PropertyBag props = new PropertyBag();
-        internal readonly Dictionary<(int, int), object> kernelBindings = new Dictionary<(int, int), object>();
 
         // The stand-in's own surface: no compute shader asset exists here, a test makes one with new.
         public ComputeShader() { }
@@ -27,13 +25,12 @@ namespace UnityEngine
 
         public void GetKernelThreadGroupSizes(int kernelIndex, out uint x, out uint y, out uint z) { x = 8; y = 8; z = 1; }
 
-        public void SetFloat(string name, float val) => props.Set(Shader.PropertyToID(name), val);
-        public void SetVector(string name, Vector4 val) => props.Set(Shader.PropertyToID(name), val);
-        public void SetVectorArray(string name, Vector4[] values) => props.Set(Shader.PropertyToID(name), values);
-        public void SetTexture(int kernelIndex, string name, Texture texture) => Bind(kernelIndex, Shader.PropertyToID(name), texture);
-        public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => Bind(kernelIndex, Shader.PropertyToID(name), buffer);
-
-        void Bind(int kernel, int id, object value) { lock (kernelBindings) kernelBindings[(kernel, id)] = value; }
+        // Unity's ComputeShader has no getters, and no kernel runs here: the values go nowhere.
+        public void SetFloat(string name, float val) { }
+        public void SetVector(string name, Vector4 val) { }
+        public void SetVectorArray(string name, Vector4[] values) { }
+        public void SetTexture(int kernelIndex, string name, Texture texture) { }
+        public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) { }
 
         // The stand-in's own surface: a test sees each dispatch (kernel, thread groups x, y, z).
         public event Action<int, int, int, int> Dispatched;

@@ -44,9 +44,10 @@ namespace UnityEngine
             return t.Plane(element);
         }
 
-        // ---- blits: the material's shader does not run; the source is copied (resampled to the target size) ----
+        // ---- blits: a plain blit copies the source (resampled to the target size); one with a material is a
+        // draw whose shader writes the output, and no shader runs here, so it changes no pixel ----
         public static void Blit(Texture source, RenderTexture dest) => BlitTo(source, dest, true);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => BlitTo(source, dest, true);
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { if (dest != null) RenderTexture.active = dest; }
 
         internal static void BlitTo(Texture source, RenderTexture dest, bool setActive)
         {

@@ -46,7 +46,7 @@ namespace RuntimeLightbaker.Threading
                 var e = _active[_cursor];
                 bool more;
                 try { more = e.Work.MoveNext(); }
-                catch (Exception ex) { UnityEngine.Debug.LogError($"[CoroutineJobScheduler] job failed: {ex}"); _active.RemoveAt(_cursor); continue; }
+                catch (Exception ex) { UnityEngine.Debug.LogError($"[CoroutineJobScheduler] job failed: {ex}"); more = false; }
                 if (!more)
                 {
                     _active.RemoveAt(_cursor);
