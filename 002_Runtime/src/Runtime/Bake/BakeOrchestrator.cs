@@ -44,17 +44,20 @@ namespace RuntimeLightbaker.Bake
         public bool cacheMaterialTransparency => Settings.cacheMaterialTransparency;
 
         public IReadOnlyList<Transform> Roots => _roots;
-        public bool IsDone => _current == null && _baselineQueue.Count == 0 && _refineQueue.Count == 0;
+        public bool IsDone => _current == null && !_baselineQueue.Exists(Waiting) && _refineQueue.Count == 0;
         public bool CanRebakeNow => _current == null || _current.baselineDone;
-        public float BaselineBakeProgress => _current == null || _current.baselineDone ? 1f : _current.BaselineProgress;
-        public float RefinementBakeProgress => _current == null ? 1f : _current.baselineDone ? _current.RefinementProgress : 0f;
-        public int PendingBaselineRoots => _baselineQueue.FindAll(r => r.root != null).Count;
+        public float BaselineBakeProgress => _current == null ? (_baselineQueue.Exists(Waiting) ? 0f : 1f)
+            : _current.baselineDone ? 1f : _current.BaselineProgress;
+        public float RefinementBakeProgress => _current == null ? (_baselineQueue.Exists(Waiting) ? 0f : 1f)
+            : _current.baselineDone ? _current.RefinementProgress : 0f;
+        public int PendingBaselineRoots => _baselineQueue.FindAll(r => r.root != null && Waiting(r)).Count;
         public int PendingRefineRoots => _refineQueue.FindAll(b => b.request.root != null).Count;
         public int SceneMutationVersion { get; private set; }
 
         private static readonly Vector2[] JitterTaps = { new Vector2(1f, 1f), new Vector2(-1f, 1f), new Vector2(1f, -1f), new Vector2(-1f, -1f) };
 
         private readonly List<Transform> _roots = new List<Transform>();
+        private readonly List<Transform> _hidden = new List<Transform>();
         private readonly List<Request> _baselineQueue = new List<Request>();
         private readonly List<Bake> _refineQueue = new List<Bake>();
         private readonly List<ExtractedMesh> _jobs = new List<ExtractedMesh>();
@@ -106,6 +109,7 @@ namespace RuntimeLightbaker.Bake
             public bool baselineDone, passBRan, published;
             public int basePasses, refinePasses;
             public ProgressiveBakeScheduler scheduler;
+            public BakePacer pacer;
             public SceneIngest ingest;
             public SceneGpuData gpu;
             public ITexelBakePass pass;
@@ -161,7 +165,12 @@ namespace RuntimeLightbaker.Bake
             foreach (GameObject go in objects)
                 if (go != null) selection.Add(go.transform);
             if (selection.Count == 0) return false;
-            CancelAll();
+            if (_current != null)
+            {
+                Release(_current);
+                if (_current.request.root != null) _baselineQueue.Add(_current.request);
+                _current = null;
+            }
             _baselineQueue.Add(new Request
             {
                 selection = selection,
@@ -196,6 +205,13 @@ namespace RuntimeLightbaker.Bake
 
         private void Update()
         {
+            for (int i = _hidden.Count - 1; i >= 0; i--)
+                if (_hidden[i] == null || _hidden[i].gameObject.activeInHierarchy)
+                {
+                    Transform root = _hidden[i];
+                    _hidden.RemoveAt(i);
+                    AddRoot(root, true);
+                }
             if (_current == null) StartNext();
             if (_current != null)
             {
@@ -221,6 +237,7 @@ namespace RuntimeLightbaker.Bake
                 if (!next.wholeScene && next.selection == null && (next.root == null || !next.root.gameObject.activeInHierarchy))
                 {
                     CompleteWave(next.wave, 0, false);
+                    if (next.root != null && !_hidden.Contains(next.root)) _hidden.Add(next.root);
                     continue;
                 }
                 _current = new Bake { request = next };
@@ -232,8 +249,12 @@ namespace RuntimeLightbaker.Bake
                 _current = _refineQueue[0];
                 _refineQueue.RemoveAt(0);
                 BindScene(_current);
+                _current.pacer.NoteResume();
             }
         }
+
+        // A root request waits while its root is active; a hidden one is passed over and remembered.
+        private static bool Waiting(Request r) => r.root == null ? r.wholeScene || r.selection != null : r.root.gameObject.activeInHierarchy;
 
         private Request NearestQueued()
         {
@@ -306,7 +327,7 @@ namespace RuntimeLightbaker.Bake
             }
             foreach (AtlasPlacement p in placements) b.perAtlas[p.atlasIndex].Add(p);
             for (int i = 0; i < atlasCount; i++) _raster.RasterizeAll(b.perAtlas[i], b.atlases[i]);
-            b.encoder = new LightmapEncoder(rs.gpuLightmapCopy, false, rs.matchLightmapEncoding, rs.lightmapEncoding)
+            b.encoder = new LightmapEncoder(rs.gpuLightmapCopy, rs.gpuLightmapCopyForceWebGL, rs.matchLightmapEncoding, rs.lightmapEncoding)
             {
                 DirMode = profile.directionalLightMode,
             };
@@ -318,7 +339,7 @@ namespace RuntimeLightbaker.Bake
             BakeShadeParams refineShade = Shade(rs, profile.refinementMaxBounces, lightCount, true, profile);
             BakeProfile bp = BakeProfile.FromPerformanceProfile(profile.baselineProfile, refineShade, compute);
             bp.convergencePasses = b.basePasses + b.refinePasses;
-            var pacer = new BakePacer(rs) { ComputePath = compute };
+            var pacer = b.pacer = new BakePacer(rs) { ComputePath = compute };
             pacer.Arm(profile.baselineProfile, 0);
             b.scheduler = new ProgressiveBakeScheduler(b.atlases, placements, b.pass, bp, baseShade, b.basePasses, pacer, profile.baselineProfile);
             b.scheduler.OnEnterRefinementPass = k =>
@@ -328,12 +349,18 @@ namespace RuntimeLightbaker.Bake
                     Publish(b, profile, rs, true, 0f);
                     RefreshProbes(profile, false);
                     b.baselineDone = b.passBRan = true;
+                    pacer.LogPhaseSummary("Baseline");
                     b.scheduler.RetargetFps(profile.refinementProfile, 1, "refinement");
+                    BakeProfile rbp = BakeProfile.FromPerformanceProfile(profile.refinementProfile, refineShade, compute);
+                    b.scheduler.SetFrameBudget(rbp.fieldsPerFrame, rbp.maxFrameMs);
                     foreach (BakeAtlas a in b.atlases) b.pass.ResetSampleCounts(a);
                 }
                 if (profile.uvJitterSupersample)
+                {
+                    pacer.NotePoisonFrame();
                     for (int i = 0; i < b.atlases.Count; i++)
                         _raster.RasterizeAll(b.perAtlas[i], b.atlases[i], JitterTaps[k % JitterTaps.Length] * profile.uvJitterTexels);
+                }
             };
             b.nextPublish = Time.realtimeSinceStartup + (int)profile.baselineProgressiveMode;
             while (!b.scheduler.Converged)
@@ -354,6 +381,7 @@ namespace RuntimeLightbaker.Bake
             }
             Publish(b, profile, rs, true, 1f);
             RefreshProbes(profile, true);
+            pacer.LogPhaseSummary(b.baselineDone ? "Refinement" : "Baseline");
         }
 
         private List<ExtractedMesh> ChartsToBake(Request request, MissingLightmapUVHandling uvHandling)
@@ -430,6 +458,7 @@ namespace RuntimeLightbaker.Bake
 
         private void Publish(Bake b, LightbakeProfile profile, RLBRenderSettings rs, bool phaseEnd, float refineT)
         {
+            b.pacer.NotePoisonFrame();
             if (!b.published && (b.request.wholeScene || b.request.root != null)) FreePages(b.request);
             Light sunLight = ResolveSun();
             Vector3 sunDir = sunLight != null ? sunLight.transform.forward : Vector3.down;
@@ -500,14 +529,15 @@ namespace RuntimeLightbaker.Bake
         private static object Owner(Request r) => r.wholeScene ? null : r.root != null ? (object)r.root : r;
 
         // A full bake's first publish frees the slots of the bakes before it: all of them for the whole
-        // scene, the root's own and the selective ones for a root.
+        // scene, the root's own and the selective ones whose renderers all lie under it for a root.
         private void FreePages(Request request)
         {
             LightmapData[] maps = LightmapSettings.lightmaps;
             for (int i = _pages.Count - 1; i >= 0; i--)
             {
                 Page page = _pages[i];
-                if (!request.wholeScene && page.owner != (object)request.root && !(page.owner is Request)) continue;
+                if (!request.wholeScene && page.owner != (object)request.root
+                    && !(page.owner is Request && page.renderers.TrueForAll(r => r == null || r.transform.IsChildOf(request.root)))) continue;
                 _pages.RemoveAt(i);
                 if (maps != null && page.index >= 0 && page.index < maps.Length && maps[page.index] != null)
                 {
@@ -573,6 +603,7 @@ namespace RuntimeLightbaker.Bake
             int count = 0;
             foreach (Page p in b.pages ?? new Page[0]) if (p != null) count++;
             Release(b);
+            MeshCacheReader.Release();
             CompleteWave(b.request.wave, count, b.passBRan);
         }
 
@@ -598,7 +629,7 @@ namespace RuntimeLightbaker.Bake
                     if (rt != null) { rt.Release(); Object.DestroyImmediate(rt); }
             if (b.pass is ComputeTexelBakePass c) c.Dispose();
             b.encoder?.Dispose();
-            b.gpu?.Dispose();
+            if (b.gpu != null) { b.gpu.Dispose(); SceneGpuBinder.UnbindGlobals(); }
             b.ingest?.Dispose();
         }
 
