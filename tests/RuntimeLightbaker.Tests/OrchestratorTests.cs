@@ -100,6 +100,103 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal(3, roots.Select(r => r.GetComponentInChildren<MeshRenderer>().lightmapIndex).Distinct().Count());
         }
 
+        static Transform Root(string name, float x)
+        {
+            var root = new GameObject(name).transform;
+            TestScene.Box("Box" + name, new Vector3(x, 0, 0), Vector3.one, root);
+            return root;
+        }
+
+        static int Index(Transform root) => root.GetChild(0).GetComponent<MeshRenderer>().lightmapIndex;
+
+        [Fact]
+        public void ProgressReadsZeroWhileABaselineWaitsToStart()
+        {
+            TestScene.Box("A", Vector3.zero, Vector3.one);
+            var orch = Baker(Profile());
+            Assert.True(orch.BakeAll());
+            Assert.False(orch.IsDone);
+            Assert.Equal((0f, 0f), (orch.BaselineBakeProgress, orch.RefinementBakeProgress));
+            FramesUntil(() => orch.IsDone);
+            Assert.Equal((1f, 1f), (orch.BaselineBakeProgress, orch.RefinementBakeProgress));
+        }
+
+        [Fact]
+        public void ARootHiddenWhileQueuedIsLeftOutThenBakesOnceShown()
+        {
+            var orch = Baker(Profile());
+            orch.priorityCamera = new GameObject("Cam").AddComponent<Camera>();
+            Transform near = Root("Near", 5), far = Root("Far", 30), gone = Root("Gone", 40);
+            foreach (var root in new[] { near, far, gone }) orch.AddRoot(root, true);
+            Frames(1);
+            far.gameObject.SetActive(false);
+            gone.gameObject.SetActive(false);
+            Assert.Equal(0, orch.PendingBaselineRoots);
+            FramesUntil(() => orch.IsDone);
+            Assert.Equal((0, -1), (Index(near), Index(far)));
+
+            Object.DestroyImmediate(gone.gameObject);
+            far.gameObject.SetActive(true);
+            Frames(1);
+            Assert.False(orch.IsDone);
+            FramesUntil(() => orch.IsDone);
+            Assert.True(Index(far) > 0);
+        }
+
+        [Fact]
+        public void RootBakesKeepOtherRootsSelectivePagesAndBakeSelectedKeepsTheQueue()
+        {
+            var orch = Baker(Profile());
+            orch.priorityCamera = new GameObject("Cam").AddComponent<Camera>();
+            Transform a = Root("A", 5), b = Root("B", 30);
+            orch.AddRoot(a, false);
+            orch.AddRoot(b, false);
+            Assert.True(orch.BakeSelected(new[] { b.GetChild(0).gameObject }));
+            FramesUntil(() => orch.IsDone);
+            int selective = Index(b);
+            Assert.Equal(0, selective);
+
+            orch.AddRoot(a, true);
+            FramesUntil(() => orch.IsDone);
+            Assert.Equal((selective, 1), (Index(b), Index(a)));
+
+            // a selective bake interrupts A's bake: A goes back into the queue, B stays in it
+            Texture2D page = LightmapSettings.lightmaps[selective].lightmapColor;
+            orch.AddRoot(b, true);
+            orch.AddRoot(a, true);
+            Frames(1);
+            Assert.True(orch.BakeSelected(new[] { a.GetChild(0).gameObject }));
+            Assert.Equal(2, orch.PendingBaselineRoots);
+            FramesUntil(() => orch.IsDone);
+            Assert.Equal(0, Logged("Error"));
+            Assert.NotSame(page, LightmapSettings.lightmaps[Index(b)].lightmapColor);
+            Assert.True(Index(a) >= 0 && Index(b) >= 0 && Index(a) != Index(b));
+        }
+
+        // The scheduler's per-frame budget has no getter: read it off the bake in progress.
+        static float FrameBudgetMs(BakeOrchestrator orch)
+        {
+            const System.Reflection.BindingFlags F = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            object bake = typeof(BakeOrchestrator).GetField("_current", F).GetValue(orch);
+            object scheduler = bake.GetType().GetField("scheduler").GetValue(bake);
+            return ((BakeProfile)typeof(ProgressiveBakeScheduler).GetField("_profile", F).GetValue(scheduler)).maxFrameMs;
+        }
+
+        [Fact]
+        public void TheRefinementBakesOnItsOwnTiersFrameBudget()
+        {
+            TestScene.Box("A", Vector3.zero, Vector3.one);
+            var profile = Profile();
+            profile.baselineProfile = PerformanceProfile.LoadingScreen;
+            profile.refinementProfile = PerformanceProfile.Background;
+            var orch = Baker(profile, bakeOnStart: true);
+            FramesUntil(() => !orch.IsDone && orch.BaselineBakeProgress > 0f);
+            Assert.Equal(66f, FrameBudgetMs(orch));
+            FramesUntil(() => Logged("Baseline pacing summary") == 1);
+            Assert.False(orch.IsDone);
+            Assert.Equal(3f, FrameBudgetMs(orch));
+        }
+
         [Fact]
         public void BakeSelectedLeavesTheOtherRenderersLightmapsAlone()
         {
