@@ -65,7 +65,7 @@ namespace DemoPlayer
             {
                 bakerGo.AddComponent<SceneChangeRebaker>();
                 town = Root("Town").AddComponent<RLBDemoBlockTownGenerator>();
-                town.generateOnStart = true;
+                town.Generate();
             }
 
             var tester = rig.gameObject.AddComponent<RLBDemoTester>();
@@ -102,7 +102,7 @@ namespace DemoPlayer
             platform.toggleLightmapsButton = Ui("ToggleLightmaps", mobileUi.transform).AddComponent<Button>();
             platform.toggleClayButton = Ui("ToggleClay", mobileUi.transform).AddComponent<Button>();
 
-            foreach (var root in new[] { camGo, clayGo, editorGo, events, rig.gameObject, bakerGo, town.gameObject, ui.gameObject })
+            foreach (var root in new[] { camGo, clayGo, editorGo, events, rig.gameObject, town.gameObject, bakerGo, ui.gameObject })
                 root.SetActive(true);
         }
 

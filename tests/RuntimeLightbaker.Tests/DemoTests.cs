@@ -48,21 +48,28 @@ namespace RuntimeLightbaker.Tests
         static Renderer R(GameObject go) => go.GetComponent<MeshRenderer>();
         static void Near(Color e, Color a) => Assert.True(e == a, $"{e} != {a}");
 
-        // ---- D1 ----
+        // ---- D1, D2 ----
         [Fact]
-        public void SceneLoaderLoadsSceneOneAdditively()
+        public void SceneLoaderLoadsTheTownSceneAdditivelyAndItsTownBakesOnce()
         {
             var kept = new GameObject("Scene0Object");
-            int built = 0;
-            Host.RegisterScene(1, () => { built++; new GameObject("Scene1Object"); });
+            DemoPlayer.DemoScenes.Register(false, false);
             var loader = new GameObject("SceneLoader").AddComponent<SceneLoader>();
-            Assert.Equal(0, built);
+            Assert.Equal(0, Logged("block town"));
 
-            Frames(3);
+            Frames(1);
 
-            Assert.Equal(1, built);
+            Assert.Equal(1, Logged("Generated a 100×100 block town"));
             Assert.True(kept != null && loader != null);
-            Assert.Single(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Scene1Object");
+            var orch = Object.FindFirstObjectByType<BakeOrchestrator>();
+            var balanced = orch.ActiveProfileSlot; // the baker has not started: a coarse, quick baseline keeps the test short
+            balanced.texelsPerUnit = 1f;
+            balanced.baselineConvergencePasses = 1;
+            balanced.baselineProfile = PerformanceProfile.SuperFast;
+            FramesUntil(() => orch.BaselineBakeProgress >= 1f);
+            Frames(60);
+            Assert.Equal(0, Logged("TRIGGER"));
+            Assert.Equal(0, Logged("full BakeAll"));
         }
 
         // ---- D2 ----
