@@ -487,7 +487,7 @@ namespace RuntimeLightbaker.Tests
             var originals = boxes.Select(g => R(g).sharedMaterials).ToArray();
             var clay = new GameObject("Clay").AddComponent<RLBDemoClayModeToggle>();
 
-            clay.Toggle();
+            Press(KeyCode.C);
             Assert.True(clay.IsOn);
             var m = R(a).sharedMaterial;
             Assert.Equal("RLB_Clay", m.name);
@@ -502,7 +502,7 @@ namespace RuntimeLightbaker.Tests
             clay.ApplyClayTo(late);
             Assert.Same(m, R(late).sharedMaterial);
 
-            clay.Toggle();
+            Press(KeyCode.C);
             Assert.False(clay.IsOn);
             for (int i = 0; i < boxes.Length; i++) Assert.Equal(originals[i], R(boxes[i]).sharedMaterials);
             Assert.Same(own, R(late).sharedMaterial);

@@ -10,6 +10,8 @@ namespace RuntimeLightbaker.Demo
     {
         [Tooltip("The clay colour.")]
         public Color clayColor = new Color(0.78f, 0.76f, 0.72f);
+        [Tooltip("Key that turns clay mode on and off (the desktop stand-in for the mobile Toggle Clay button).")]
+        public KeyCode key = KeyCode.C;
 
         private readonly Dictionary<Renderer, Material[]> _originals = new Dictionary<Renderer, Material[]>();
         private Material _clay;
@@ -56,6 +58,11 @@ namespace RuntimeLightbaker.Demo
             if (_clay.HasProperty("_Smoothness")) _clay.SetFloat("_Smoothness", 0f);
             if (_clay.HasProperty("_Glossiness")) _clay.SetFloat("_Glossiness", 0f);
             return _clay;
+        }
+
+        private void Update()
+        {
+            if (Input.GetKeyDown(key)) Toggle();
         }
 
         private void OnDestroy()
