@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using RuntimeLightbaker.Bake;
 using RuntimeLightbaker.Demo;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -137,8 +136,9 @@ namespace DemoPlayer
         static T Find<T>(string[] w) where T : Component
         {
             if (w.Length < 2) throw new FormatException($"'{w[0]}' needs an element name");
-            var found = Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == w[1]);
-            if (found == null) Console.WriteLine($"error: no active {typeof(T).Name} named '{w[1]}'");
+            string name = string.Join(" ", w, 1, w.Length - 1);
+            var found = Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == name);
+            if (found == null) Console.WriteLine($"error: no active {typeof(T).Name} named '{name}'");
             return found;
         }
 
