@@ -174,10 +174,24 @@ namespace RuntimeLightbaker.Tests
         static Dictionary<string, GameObject> Chunks() => Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .Where(t => t.name.StartsWith("TownChunk_")).ToDictionary(t => t.name.Substring(10), t => t.gameObject);
 
+        static bool Lit(GameObject chunk) => chunk.GetComponentsInChildren<MeshRenderer>(true).Any(r => r.lightmapIndex >= 0);
+
+        static void Hold(KeyCode key, int frames)
+        {
+            Host.SetKey(key, true);
+            Frames(frames);
+            Host.SetKey(key, false);
+        }
+
         [Fact]
-        public void ChunksSpawnAroundTheCameraAsRootsHideFarAwayAndShowAgain()
+        public void ChunksSpawnAroundTheCameraAsRootsHideFarAwayAndShowAgainToBake()
         {
             var (sp, orch, cam) = Streamer(true);
+            cam.gameObject.AddComponent<RLBDemoFlyCamera>();
+            var quick = orch.ActiveProfileSlot = ScriptableObject.CreateInstance<LightbakeProfile>();
+            quick.texelsPerUnit = 1f;
+            quick.baselineConvergencePasses = 1;
+            quick.refinementConvergencePasses = 0;
             Frames(1);
 
             var chunks = Chunks();
@@ -190,17 +204,19 @@ namespace RuntimeLightbaker.Tests
             Assert.Same(cam, orch.priorityCamera);
             Assert.False(orch.IsDone);
 
-            cam.transform.position = new Vector3(57f, 10f, 0f);
-            Frames(1);
-            Assert.False(chunks["0_0"].activeSelf);
+            Hold(KeyCode.D, 342); // 57 m to the right: the far chunk hides before its turn, and the bake ends without it
+            Assert.False(chunks["-1_0"].activeSelf);
             Assert.True(Chunks()["3_0"].activeSelf);
-            Assert.Equal(10, orch.Roots.Count);
+            Assert.Equal(Chunks().Count, orch.Roots.Count);
+            FramesUntil(() => orch.IsDone);
+            Assert.False(Lit(chunks["-1_0"]));
 
-            cam.transform.position = Vector3.zero;
-            Frames(1);
-            Assert.True(chunks["0_0"].activeSelf);
+            Hold(KeyCode.A, 342);
+            Assert.True(chunks["-1_0"].activeSelf);
             Assert.False(Chunks()["3_0"].activeSelf);
-            Assert.Equal(10, orch.Roots.Count);
+            Assert.Equal(Chunks().Count, orch.Roots.Count);
+            FramesUntil(() => orch.IsDone);
+            Assert.True(Lit(chunks["-1_0"]));
         }
 
         [Fact]
