@@ -66,7 +66,7 @@ namespace RuntimeLightbaker.Tests
             balanced.texelsPerUnit = 1f;
             balanced.baselineConvergencePasses = 1;
             balanced.baselineProfile = PerformanceProfile.SuperFast;
-            FramesUntil(() => orch.BaselineBakeProgress >= 1f);
+            FramesUntil(() => Logged("Baseline pacing summary") > 0);
             Frames(60);
             Assert.Equal(0, Logged("TRIGGER"));
             Assert.Equal(0, Logged("full BakeAll"));
