@@ -46,17 +46,16 @@ namespace UnityEngine
 
         // ---- blits: a plain blit copies the source (resampled to the target size); one with a material is a
         // draw whose shader writes the output, and no shader runs here, so it changes no pixel ----
-        public static void Blit(Texture source, RenderTexture dest) => BlitTo(source, dest, true);
         public static void Blit(Texture source, RenderTexture dest, Material mat) { if (dest != null) RenderTexture.active = dest; }
 
-        internal static void BlitTo(Texture source, RenderTexture dest, bool setActive)
+        public static void Blit(Texture source, RenderTexture dest)
         {
             if (source == null || dest == null) return;
             var sp = source.Plane(0);
             var dp = dest.Plane(0);
             if (sp == null || dp == null) return;
             dp.Resample(sp, source.filterMode != FilterMode.Point);
-            if (setActive) RenderTexture.active = dest;
+            RenderTexture.active = dest;
         }
 
         // ---- render targets ----

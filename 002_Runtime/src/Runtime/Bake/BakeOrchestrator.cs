@@ -44,11 +44,11 @@ namespace RuntimeLightbaker.Bake
         public bool cacheMaterialTransparency => Settings.cacheMaterialTransparency;
 
         public IReadOnlyList<Transform> Roots => _roots;
-        public bool IsDone => _current == null && !_baselineQueue.Exists(Waiting) && _refineQueue.Count == 0;
+        public bool IsDone => _current == null && !BaselineWaiting && _refineQueue.Count == 0;
         public bool CanRebakeNow => _current == null || _current.baselineDone;
-        public float BaselineBakeProgress => _current == null ? (_baselineQueue.Exists(Waiting) ? 0f : 1f)
+        public float BaselineBakeProgress => _current == null ? (BaselineWaiting ? 0f : 1f)
             : _current.baselineDone ? 1f : _current.BaselineProgress;
-        public float RefinementBakeProgress => _current == null ? (_baselineQueue.Exists(Waiting) ? 0f : 1f)
+        public float RefinementBakeProgress => _current == null ? (BaselineWaiting ? 0f : 1f)
             : _current.baselineDone ? _current.RefinementProgress : 0f;
         public int PendingBaselineRoots => _baselineQueue.FindAll(r => r.root != null && Waiting(r)).Count;
         public int PendingRefineRoots => _refineQueue.FindAll(b => b.request.root != null).Count;
@@ -234,7 +234,7 @@ namespace RuntimeLightbaker.Bake
             {
                 Request next = NearestQueued();
                 _baselineQueue.Remove(next);
-                if (!next.wholeScene && next.selection == null && (next.root == null || !next.root.gameObject.activeInHierarchy))
+                if (!Waiting(next))
                 {
                     CompleteWave(next.wave, 0, false);
                     if (next.root != null && !_hidden.Contains(next.root)) _hidden.Add(next.root);
@@ -255,6 +255,7 @@ namespace RuntimeLightbaker.Bake
 
         // A root request waits while its root is active; a hidden one is passed over and remembered.
         private static bool Waiting(Request r) => r.root == null ? r.wholeScene || r.selection != null : r.root.gameObject.activeInHierarchy;
+        private bool BaselineWaiting => _baselineQueue.Exists(Waiting);
 
         private Request NearestQueued()
         {
