@@ -198,7 +198,7 @@ namespace RuntimeLightbaker.Tests
         }
 
         [Fact]
-        public void BakeSelectedLeavesTheOtherRenderersLightmapsAlone()
+        public void BakeSelectedLeavesTheOtherRenderersLightmapsAloneAndReplacesItsOwn()
         {
             var ground = TestScene.Box("Ground", Vector3.zero, new Vector3(10, 0.2f, 10));
             var a = TestScene.Box("A", new Vector3(0, 1, 0), Vector3.one);
@@ -215,6 +215,16 @@ namespace RuntimeLightbaker.Tests
             Assert.Equal(2, LightmapSettings.lightmaps.Length);
             Assert.Equal(1, R(a).lightmapIndex);
             Assert.Equal(1, result.Value.lightmapCount);
+
+            // the same selection again replaces its own page in the same slot
+            Texture2D first = LightmapSettings.lightmaps[1].lightmapColor;
+            result = null;
+            Assert.True(orch.BakeSelected(new[] { a }, r => result = r));
+            FramesUntil(() => result.HasValue);
+            Assert.Equal(2, LightmapSettings.lightmaps.Length);
+            Assert.True(first == null);
+            Assert.Equal(1, R(a).lightmapIndex);
+            Assert.Equal(before, new[] { ground, b }.Select(g => (R(g).lightmapIndex, R(g).lightmapScaleOffset)).ToArray());
         }
 
         [Fact]

@@ -71,6 +71,34 @@ namespace RuntimeLightbaker.Tests
             Assert.False(enc.EncodeConstant(0, Color.white, out _, out _));
         }
 
+        [Fact]
+        public void AGpuCopyThatLeavesTheLightmapBlackFallsBackToTheCpuReadback()
+        {
+            var atlas = new BakeAtlas(16);
+            Fill(atlas.AccumRead, new Color(0.25f, 0.5f, 1f, 3f));
+            // no resolve shader runs in the stand-in: the GPU copy lands a black lightmap
+            var enc = new LightmapEncoder(true);
+            Assert.True(enc.Encode(atlas, 2f, out var color, out _));
+            Near(new Color(0.5f, 1f, 2f, 1f), color.GetPixel(9, 4));
+            Assert.True(enc.EncodeInto(atlas, color, 1f, false));
+            Near(new Color(0.25f, 0.5f, 1f, 1f), color.GetPixel(9, 4));
+            Assert.Equal(1, Logged("GPU lightmap copy failed"));
+        }
+
+        [Fact]
+        public void AttachingSharedAccumulatorsReleasesTheAtlasOwnPairs()
+        {
+            var atlas = new BakeAtlas(16, 0, true);
+            var own = new[] { atlas.AccumRead, atlas.AccumWrite, atlas.DirAccumRead, atlas.DirAccumWrite };
+            var shared = Enumerable.Range(0, 4).Select(_ => new RenderTexture(16, 16, 0, RenderTextureFormat.ARGBHalf)).ToArray();
+            atlas.AttachSharedAccum(shared[0], shared[1]);
+            atlas.AttachSharedDirAccum(shared[2], shared[3]);
+            Assert.All(own, rt => Assert.True(rt == null));
+            Assert.True(atlas.AccumResult == shared[0] && atlas.DirAccumResult == shared[2]);
+            atlas.Dispose();
+            Assert.All(shared, rt => Assert.True(rt != null));
+        }
+
         [Theory]
         [InlineData(DirectionalLightMode.Off, false, false)]
         [InlineData(DirectionalLightMode.SunDir, false, true)]

@@ -70,6 +70,23 @@ namespace RuntimeLightbaker.Tests
         }
 
         [Fact]
+        public void AChunkedNodeWithAllCentroidsInOneBinIsBisected()
+        {
+            // long triangles across x, all centred on x = 0, spread along y: the longest axis has no bin split
+            var v = new List<Vector3>(); var t = new Tris();
+            for (int i = 0; i < 60000; i++)
+            {
+                float y = i * 1e-3f;
+                v.AddRange(new[] { new Vector3(-100f, y, 0f), new Vector3(100f, y, 0f), new Vector3(0f, y + 1e-3f, 1e-3f) });
+                t.Add((3 * i, 3 * i + 1, 3 * i + 2, 0));
+            }
+            Bvh.Node[] nodes = null;
+            for (var it = Bvh.BuildChunked(v, t, r => nodes = r); it.MoveNext();) { }
+            Check(nodes, v, t);
+            Assert.InRange(nodes.Max(n => n.primCount), 1, 8);
+        }
+
+        [Fact]
         public void RefitTracksMovedVertices()
         {
             var (v, t) = Soup(2000, Vector3.zero);

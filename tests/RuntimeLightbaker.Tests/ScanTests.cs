@@ -130,6 +130,24 @@ namespace RuntimeLightbaker.Tests
         }
 
         [Fact]
+        public void AWholeSceneScanFindsInactiveRenderersAndLodGroupsWhenAsked()
+        {
+            B("On");
+            B("Off").SetActive(false);
+            var g = new GameObject("G");
+            var l = new[] { "L0", "L1" }.Select(n => TestScene.Box(n, Vector3.zero, Vector3.one, g.transform).GetComponent<MeshRenderer>()).ToArray();
+            g.AddComponent<LODGroup>().SetLODs(new[] { new LOD(.5f, new Renderer[] { l[0] }), new LOD(.1f, new Renderer[] { l[1] }) });
+            g.SetActive(false);
+
+            Assert.Equal(new[] { "On" }, SceneScanner.Scan(null, false, 0, 0f, 0, true).Select(t => t.renderer.name));
+            var all = new[] { "L0", "Off", "On" };
+            Assert.Equal(all, SceneScanner.Scan(null, true, 0, 0f, 0, true).Select(t => t.renderer.name).OrderBy(n => n));
+            var into = new List<Renderer>();
+            SceneScanner.CollectEligible(null, into, new Eligibility(), null, 0, 0f, 0, -1, true);
+            Assert.Equal(all, into.Select(r => r.name).OrderBy(n => n));
+        }
+
+        [Fact]
         public void CollectCachesStructureChecksLiveState()
         {
             var a = B("A").GetComponent<MeshRenderer>();

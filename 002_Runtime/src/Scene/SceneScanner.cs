@@ -44,7 +44,7 @@ namespace RuntimeLightbaker.Scene
 
             MeshRenderer[] renderers = root != null
                 ? root.GetComponentsInChildren<MeshRenderer>(includeInactive)
-                : Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
+                : Object.FindObjectsByType<MeshRenderer>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
             int skippedNoMesh = 0;
             int skippedExcluded = 0;
@@ -182,7 +182,7 @@ namespace RuntimeLightbaker.Scene
         {
             MeshRenderer[] renderers = root != null
                 ? root.GetComponentsInChildren<MeshRenderer>(includeInactive)
-                : Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
+                : Object.FindObjectsByType<MeshRenderer>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
             Dictionary<UnityEngine.Renderer, (int level, int maxLevel)> lodMap = null;
             // the LOD map is only needed when at least one renderer misses the cache
@@ -273,7 +273,7 @@ namespace RuntimeLightbaker.Scene
             Dictionary<UnityEngine.Renderer, (int level, int maxLevel)> lodMap = new Dictionary<UnityEngine.Renderer, (int level, int maxLevel)>();
             LODGroup[] groups = root != null
                 ? root.GetComponentsInChildren<LODGroup>(includeInactive)
-                : Object.FindObjectsByType<LODGroup>(FindObjectsSortMode.None);
+                : Object.FindObjectsByType<LODGroup>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             foreach (LODGroup group in groups)
             {
                 if (group == null)

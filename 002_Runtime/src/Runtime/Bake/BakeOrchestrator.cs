@@ -460,7 +460,7 @@ namespace RuntimeLightbaker.Bake
         private void Publish(Bake b, LightbakeProfile profile, RLBRenderSettings rs, bool phaseEnd, float refineT)
         {
             b.pacer.NotePoisonFrame();
-            if (!b.published && (b.request.wholeScene || b.request.root != null)) FreePages(b.request);
+            if (!b.published) FreePages(b.request);
             Light sunLight = ResolveSun();
             Vector3 sunDir = sunLight != null ? sunLight.transform.forward : Vector3.down;
             float reach = Mathf.Lerp(profile.baselineDenoiseMaxDistance, profile.finalDenoiseMaxDistance, refineT);
@@ -529,16 +529,18 @@ namespace RuntimeLightbaker.Bake
 
         private static object Owner(Request r) => r.wholeScene ? null : r.root != null ? (object)r.root : r;
 
-        // A full bake's first publish frees the slots of the bakes before it: all of them for the whole
-        // scene, the root's own and the selective ones whose renderers all lie under it for a root.
+        // A bake's first publish frees the slots of the bakes before it: all of them for the whole
+        // scene, the root's own and the selective ones whose renderers all lie under it for a root,
+        // the selective ones whose renderers all lie in it for a selection.
         private void FreePages(Request request)
         {
             LightmapData[] maps = LightmapSettings.lightmaps;
             for (int i = _pages.Count - 1; i >= 0; i--)
             {
                 Page page = _pages[i];
-                if (!request.wholeScene && page.owner != (object)request.root
-                    && !(page.owner is Request && page.renderers.TrueForAll(r => r == null || r.transform.IsChildOf(request.root)))) continue;
+                if (!request.wholeScene && (request.root == null || page.owner != (object)request.root)
+                    && !(page.owner is Request && page.renderers.TrueForAll(r => r == null
+                        || (request.root != null ? r.transform.IsChildOf(request.root) : InSelection(request, r.transform))))) continue;
                 _pages.RemoveAt(i);
                 if (maps != null && page.index >= 0 && page.index < maps.Length && maps[page.index] != null)
                 {

@@ -106,9 +106,9 @@ namespace RuntimeLightbaker.Bake {
             src = PeriodSource.HighestPossible;
             float fallback = HighestPossibleFallbackMs;
             int app = Application.targetFrameRate;
-            if (app > 0) fallback = Mathf.Max(fallback, EmergencyMs / app);
+            if (app > 0 && EmergencyMs / app > fallback) { fallback = EmergencyMs / app; src = PeriodSource.AppCapped; }
             float vsync = DisplayRefreshHz();
-            if (vsync > 1f) fallback = Mathf.Max(fallback, EmergencyMs / vsync);
+            if (vsync > 1f && EmergencyMs / vsync > fallback) { fallback = EmergencyMs / vsync; src = PeriodSource.VsyncCapped; }
             return fallback;
         }
 
@@ -291,7 +291,7 @@ namespace RuntimeLightbaker.Bake {
             _lo = Mathf.Max(_lo, evidenced);
             if (_hi > MaxTiles)                                    // ramp while unbounded above
             {
-                int ramp = Mathf.Min(_tiles + Mathf.Max(RampMaxAdd, _tiles / 2), Mathf.CeilToInt(_tiles * RampGrowth));
+                int ramp = Mathf.Min(_tiles + Mathf.Min(RampMaxAdd, _tiles / 2), Mathf.CeilToInt(_tiles * RampGrowth));
                 _tiles = Mathf.Clamp(Mathf.Max(_tiles + 1, ramp), MinTiles, MaxTiles);
                 return "RAMP";
             }
@@ -413,7 +413,7 @@ namespace RuntimeLightbaker.Bake {
         {
             if (_anchorTiles > 0 && Mathf.Abs(_winTiles - _anchorTiles) >= Mathf.Max(1, _anchorTiles / 4))
             {
-                float k = (mean - _anchorMs) / Mathf.Max(1, _winTiles - _anchorTiles);
+                float k = (mean - _anchorMs) / (_winTiles - _anchorTiles);
                 if (k > 1e-4f && k < 100f) { _kMsPerTile = k; _appMs = mean - k * _winTiles; }
             }
             _anchorTiles = _winTiles;

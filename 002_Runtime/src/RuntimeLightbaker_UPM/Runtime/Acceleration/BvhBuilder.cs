@@ -28,7 +28,7 @@ namespace RuntimeLightbaker.Accel
         const int INNER_CHUNK = 32_768;
 
         // Per-thread scratch buffers, allocated lazily by EnsureScratch() and reused
-        // by every split search.
+        // by every split search (the yielding helper bins into its own arrays).
         [ThreadStatic] static int[] _binCount;
         [ThreadStatic] static Vector3[] _binMn;
         [ThreadStatic] static Vector3[] _binMx;
@@ -399,9 +399,10 @@ namespace RuntimeLightbaker.Accel
 
             int splitPoint;
             {
-                int[] binCount = _binCount;
-                Vector3[] binMn = _binMn;
-                Vector3[] binMx = _binMx;
+                // The bins outlive the yields below, so they are this node's own, not the shared scratch.
+                int[] binCount = new int[BINS];
+                Vector3[] binMn = new Vector3[BINS];
+                Vector3[] binMx = new Vector3[BINS];
                 for (int i = 0; i < BINS; i++)
                 {
                     binCount[i] = 0;
@@ -466,7 +467,7 @@ namespace RuntimeLightbaker.Accel
                 }
 
                 float leafCost = count * SurfaceArea(node.bbMax - node.bbMin);
-                if (bestAxis < 0 || bestCost >= leafCost)
+                if (bestAxis >= 0 && bestCost >= leafCost)
                 {
                     node.leftFirst = start;
                     node.primCount = count;
@@ -474,9 +475,10 @@ namespace RuntimeLightbaker.Accel
                     yield break;
                 }
 
+                // No valid bin split: lo stays at start and the node is bisected by index, as in Build.
                 int lo = start, hi = end - 1;
                 int sinceYieldPart = 0;
-                while (lo <= hi)
+                while (bestAxis >= 0 && lo <= hi)
                 {
                     if (Axis(prims[lo].centroid, bestAxis) < bestSplit) ++lo;
                     else { (prims[hi], prims[lo]) = (prims[lo], prims[hi]); --hi; }

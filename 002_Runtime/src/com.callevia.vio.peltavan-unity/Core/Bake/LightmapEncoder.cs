@@ -143,7 +143,7 @@ namespace RuntimeLightbaker.Bake
             // One-time on-device proof: does the GPU→lightmap copy actually put content
             // into the lightmap texture? Runs once after the first successful copy.
             if (ok && !_verifiedCopy) { _verifiedCopy = true; VerifyGpuCopy(dst); }
-            return ok;
+            return ok && !_gpuCopyFailed;
         }
 
         /// <summary>Sync GPU read + encode + CPU write into a caller-owned (mutable)
@@ -157,9 +157,9 @@ namespace RuntimeLightbaker.Bake
             return true;
         }
 
-        // GPU-copy verification (diagnostic). After the FIRST successful GPU copy, read
-        // back a few pixels of the destination lightmap texture: if content landed, the
-        // copy works.
+        // GPU-copy verification. After the FIRST successful GPU copy, read back a few
+        // pixels of the destination lightmap texture: if content landed, the copy works;
+        // if not, the copy counts as failed and the CPU readback takes over.
         void VerifyGpuCopy(Texture2D dst)
         {
             RenderTexture tmp = null;
@@ -182,6 +182,7 @@ namespace RuntimeLightbaker.Bake
                 float mx = 0f, sum = 0f;
                 for (int i = 0; i < px.Length; i++) { float m = Mathf.Max(px[i].r, Mathf.Max(px[i].g, px[i].b)); if (m > mx) mx = m; sum += m; }
                 bool has = mx > 1e-5f;
+                _gpuCopyFailed = !has;
                 RlbLog.Trace($"[RuntimeLightbaker] GPU-COPY VERIFY ({(_webglBlit ? "WebGL jslib blitFramebuffer" : "CopyTexture")}): dst lightmap → max={mx:F4} avg={sum / px.Length:F4} → " +
                       (has ? "HAS CONTENT — GPU copy WORKED on this device!" : "EMPTY/BLACK — GPU copy produced nothing (readback fallback)") + ". [RLBCOPY]");
             }

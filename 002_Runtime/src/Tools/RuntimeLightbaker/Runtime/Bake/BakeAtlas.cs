@@ -32,6 +32,7 @@ namespace RuntimeLightbaker.Bake
         /// read these instead of the atlas's own pair, starting with `read` as the read side.</summary>
         public void AttachSharedAccum(RenderTexture read, RenderTexture write)
         {
+            if (!_sharedAccumAttached) { Free(ref _accumA); Free(ref _accumB); }
             _accumA = read; _accumB = write; _readIsA = true; _sharedAccumAttached = true;
         }
 
@@ -113,6 +114,7 @@ namespace RuntimeLightbaker.Bake
         /// as the read side.</summary>
         public void AttachSharedDirAccum(RenderTexture read, RenderTexture write)
         {
+            if (!_sharedDirAttached) { Free(ref _dirAccumA); Free(ref _dirAccumB); }
             _dirAccumA = read; _dirAccumB = write; _dirReadIsA = true; _sharedDirAttached = true;
         }
 
