@@ -255,6 +255,7 @@ namespace RuntimeLightbaker.Demo
             var current = RenderSettings.skybox;
             if (_skyboxInstance != null && RenderSettings.skybox == _skyboxInstance) return;
             if (current == null || !current.HasProperty("_Exposure")) return;
+            if (_skyboxInstance != null) Destroy(_skyboxInstance);
             _skyboxOriginal = current;
             _skyboxInstance = new Material(current) { name = current.name + " (RLBDemoTester instance)" };
             RenderSettings.skybox = _skyboxInstance;

@@ -67,6 +67,7 @@ namespace RuntimeLightbaker.Demo
 
         private void OnDestroy()
         {
+            if (_on) Toggle();
             if (_clay != null) Destroy(_clay);
         }
     }
