@@ -538,7 +538,7 @@ namespace RuntimeLightbaker.Bake
             for (int i = _pages.Count - 1; i >= 0; i--)
             {
                 Page page = _pages[i];
-                if (!request.wholeScene && (request.root == null || page.owner != (object)request.root)
+                if (!request.wholeScene && page.owner != Owner(request)
                     && !(page.owner is Request && page.renderers.TrueForAll(r => r == null
                         || (request.root != null ? r.transform.IsChildOf(request.root) : InSelection(request, r.transform))))) continue;
                 _pages.RemoveAt(i);
