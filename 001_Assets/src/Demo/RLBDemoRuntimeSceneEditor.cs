@@ -176,18 +176,18 @@ namespace RuntimeLightbaker.Demo
             }
 
             bool isInteracting = _activeAxis >= 0;
-            bool isIdle = (Time.unscaledTime - _lastMouseMoveTime) <= idleHideSeconds;
+            bool mouseRecentlyMoved = (Time.unscaledTime - _lastMouseMoveTime) <= idleHideSeconds;
 
             // Keep the renderer state up-to-date every frame (idle, axis drag, fly cam motion)
             var fly = Fly();
             bool isMoving = fly != null && fly.IsMoving;
             if (RLBDemoSelectionOutlineRenderer.Instance != null)
             {
-                RLBDemoSelectionOutlineRenderer.Instance.SetVisibleTarget(!isInteracting && !isMoving && isIdle);
+                RLBDemoSelectionOutlineRenderer.Instance.SetVisibleTarget(!isInteracting && !isMoving && mouseRecentlyMoved);
             }
 
             // Also fade out the gizmo so everything hides together
-            _gizmoFadeTarget = (isInteracting || isIdle) ? 1f : 0f;
+            _gizmoFadeTarget = (isInteracting || mouseRecentlyMoved) ? 1f : 0f;
             _gizmoFade = Mathf.MoveTowards(_gizmoFade, _gizmoFadeTarget, gizmoFadeSpeed * Time.unscaledDeltaTime);
 
             // Active drag is owned by the mouse until release.
@@ -260,8 +260,8 @@ namespace RuntimeLightbaker.Demo
             }
 
             // Hover outline, but not when the pointer is over UI and not while the camera is moving.
-            bool cameraMoving = fly == null || !fly.IsMoving;
-            RLBDemoSelectable hover = (!overUI && cameraMoving && _activeAxis < 0 && !_hoverCenter && _hoverAxis < 0)
+            bool cameraStill = fly == null || !fly.IsMoving;
+            RLBDemoSelectable hover = (!overUI && cameraStill && _activeAxis < 0 && !_hoverCenter && _hoverAxis < 0)
                 ? PickSelectable(currMousePos, false) : null;
             if (hover != null && hover.transform == _sel) hover = null;
             RLBDemoSelectionOutline.SetHovered(hover != null ? hover.gameObject : null);
@@ -732,11 +732,11 @@ namespace RuntimeLightbaker.Demo
             Vector3 d1 = ray.direction.normalized;
             Vector3 d2 = lineDir.normalized;
             Vector3 r = ray.origin - lineP;
-            float bcross = Vector3.Dot(d1, d2);
-            float denominator = 1f - bcross * bcross; // both directions are unit length
+            float cosAngle = Vector3.Dot(d1, d2);
+            float denominator = 1f - cosAngle * cosAngle; // both directions are unit length
             float s = Mathf.Abs(denominator) < 1e-6f
                 ? 0f
-                : (Vector3.Dot(d2, r) - bcross * Vector3.Dot(d1, r)) / denominator;
+                : (Vector3.Dot(d2, r) - cosAngle * Vector3.Dot(d1, r)) / denominator;
             return lineP + d2 * s;
         }
 
