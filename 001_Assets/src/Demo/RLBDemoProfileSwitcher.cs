@@ -78,8 +78,8 @@ namespace RuntimeLightbaker.Demo
             CloneProfiles();
 
             BuildItems();
-            int orc = IndexOf(orchestrator != null ? orchestrator.ActiveProfileSlot : null);
-            Select(orc >= 0 ? orc : 0, rebake: false); // initial on-screen highlight + highlighted profile (never re-bakes)
+            int activeIndex = IndexOf(orchestrator != null ? orchestrator.ActiveProfileSlot : null);
+            Select(activeIndex >= 0 ? activeIndex : 0, rebake: false); // initial on-screen highlight + highlighted profile (never re-bakes)
         }
 
         void OnEnable()
