@@ -114,9 +114,7 @@ namespace RuntimeLightbaker.Scene
                 }
                 if (minTraceBoundsSize > 0f)
                 {
-                    Bounds wb = renderer.bounds;
-                    Vector3 s = wb.size;
-                    float diag = s.magnitude;   // bounds diagonal length
+                    float diag = renderer.bounds.size.magnitude;   // bounds diagonal length
                     if (diag < minTraceBoundsSize)
                         { skippedSmall++; continue; }
                 }
@@ -125,8 +123,8 @@ namespace RuntimeLightbaker.Scene
                 if (isLodProxy)
                     lodProxiesExcluded++;
                 // per-object lightmap scale, clamped to [0.01, 100]
-                float scaleMul = renderer.TryGetComponent<RendererLightmapOverrides>(out RendererLightmapOverrides ovOf)
-                    ? ovOf.scaleInLightmap : 1f;
+                float scaleMul = renderer.TryGetComponent<RendererLightmapOverrides>(out RendererLightmapOverrides overrides)
+                    ? overrides.scaleInLightmap : 1f;
                 scaleMul = Mathf.Clamp(scaleMul, 0.01f, 100f);
 
                 bool castsNoShadows = (flags != null && flags.excludeFromShadowCasting)
@@ -201,16 +199,16 @@ namespace RuntimeLightbaker.Scene
                 if (r == null)
                     continue;
 
-                CachedEligibility cacheKey;
-                if (!cache.TryGetValue(r, out cacheKey))
+                CachedEligibility entry;
+                if (!cache.TryGetValue(r, out entry))
                 {
-                    cacheKey = ClassifyStructural(r, lodMap, cullingMask, lodHandling, minTraceTriangles, minTraceBoundsSize);
-                    cache[r] = cacheKey;
+                    entry = ClassifyStructural(r, lodMap, cullingMask, lodHandling, minTraceTriangles, minTraceBoundsSize);
+                    cache[r] = entry;
                 }
 
-                if (!cacheKey.structuralOk)
+                if (!entry.structuralOk)
                     continue;
-                if (!cacheKey.isLod && !r.enabled)
+                if (!entry.isLod && !r.enabled)
                     continue;
                 // transparency stays a live check: materials can change without a structural event
                 if (MaterialReader.RendererHasTransparentMaterial(r))
