@@ -65,7 +65,7 @@ namespace RuntimeLightbaker.Gpu
                 keepCpu = keepStaticCpu,
             };
             // Data-texture material table. Static + dynamic both resolve against this one table.
-            data.matTable = DataTextureArray.Build("RLB_MatTable", matTable, TextureFormat.RGBAFloat, 2048);
+            data.matTable = DataTextureArray.Build("RLB_MatTable", matTable, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
             data.matIndex = matIndex;
             data.matTableList = new List<Vector4>(matTable);
             data.matTintNames = tintNames;
@@ -87,13 +87,13 @@ namespace RuntimeLightbaker.Gpu
             {
                 mergeSw.Stop();
                 string scheme = useTlas
-                    ? (data.tlasFellBack ? "TLAS → merged fallback (tree too deep for the " + 48 + " stack)" : "TLAS over per-object BLAS")
+                    ? (data.tlasFellBack ? "TLAS → merged fallback (tree too deep for the " + Bvh.SHADER_BVH_STACK + " stack)" : "TLAS over per-object BLAS")
                     : "merged build";
-                string depthWarn = data.bvhMaxDepth >= 48
-                    ? $"  ⚠ EXCEEDS the shader's {48}-deep traversal stack → expect missing/corrupt traces; split the scene or reduce geometry."
+                string depthWarn = data.bvhMaxDepth >= Bvh.SHADER_BVH_STACK
+                    ? $"  ⚠ EXCEEDS the shader's {Bvh.SHADER_BVH_STACK}-deep traversal stack → expect missing/corrupt traces; split the scene or reduce geometry."
                     : "";
                 RlbLog.Trace($"[RuntimeLightbaker] Scene BVH ({scheme}): {data.bvhNodeCount:N0} nodes, depth {data.bvhMaxDepth}/" +
-                    $"{48}, {data.triCount:N0} tris — {mergeSw.Elapsed.TotalSeconds:F1}s. Uploading GPU arrays…{depthWarn}");
+                    $"{Bvh.SHADER_BVH_STACK}, {data.triCount:N0} tris — {mergeSw.Elapsed.TotalSeconds:F1}s. Uploading GPU arrays…{depthWarn}");
                 /* Trace-root expectation in the log: the root node at index 0, which the shader reads first. */
                 if (data.bvhNodes != null && data.bvhNodes.Length > 0)
                 {
@@ -227,7 +227,7 @@ namespace RuntimeLightbaker.Gpu
         {
             data.materialTable = data.matTableList.ToArray();
             data.matTable?.Dispose();
-            data.matTable = DataTextureArray.Build("RLB_MatTable", data.materialTable, TextureFormat.RGBAFloat, 2048);
+            data.matTable = DataTextureArray.Build("RLB_MatTable", data.materialTable, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
         }
 
         /// Concatenates the static globals with the dynamic block into the 5 texel arrays + a
@@ -257,7 +257,7 @@ namespace RuntimeLightbaker.Gpu
                 verts[sVerts + i] = new Vector4(v.x, v.y, v.z, 0f);
             }
             data.verts?.Dispose();
-            data.verts = DataTextureArray.Build("RLB_Verts", verts, TextureFormat.RGBAFloat, 2048);
+            data.verts = DataTextureArray.Build("RLB_Verts", verts, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
 
             var normals = new Vector4[sVerts + dVerts];
             for (int i = 0; i < sVerts; i++)
@@ -271,7 +271,7 @@ namespace RuntimeLightbaker.Gpu
                 normals[sVerts + i] = new Vector4(n.x, n.y, n.z, 0f);
             }
             data.normals?.Dispose();
-            data.normals = DataTextureArray.Build("RLB_Normals", normals, TextureFormat.RGBAFloat, 2048);
+            data.normals = DataTextureArray.Build("RLB_Normals", normals, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
 
             var uv0 = new Vector4[sVerts + dVerts];
             for (int i = 0; i < sVerts; i++)
@@ -285,7 +285,7 @@ namespace RuntimeLightbaker.Gpu
                 uv0[sVerts + i] = new Vector4(u.x, u.y, 0f, 0f);
             }
             data.uv0?.Dispose();
-            data.uv0 = DataTextureArray.Build("RLB_UV0", uv0, TextureFormat.RGBAFloat, 2048);
+            data.uv0 = DataTextureArray.Build("RLB_UV0", uv0, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
 
             var tris = new Vector4[sTris + dTris];
             for (int i = 0; i < sTris; i++)
@@ -299,7 +299,7 @@ namespace RuntimeLightbaker.Gpu
                 tris[sTris + i] = new Vector4(a + sVerts, b + sVerts, c + sVerts, mat); // index dyn verts
             }
             data.tris?.Dispose();
-            data.tris = DataTextureArray.Build("RLB_Tris", tris, TextureFormat.RGBAFloat, 2048);
+            data.tris = DataTextureArray.Build("RLB_Tris", tris, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
 
             var nodes = new Bvh.Node[sNodes + dNodes];
             Array.Copy(data.bvhNodes, 0, nodes, 0, sNodes);
@@ -312,7 +312,7 @@ namespace RuntimeLightbaker.Gpu
             }
             var texels = Bvh.EncodeToTexels(nodes);
             data.bvh?.Dispose();
-            data.bvh = DataTextureArray.Build("RLB_BVH", texels, TextureFormat.RGBAFloat, 2048);
+            data.bvh = DataTextureArray.Build("RLB_BVH", texels, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
 
             data.vertCount = sVerts + dVerts;
             data.triCount = sTris + dTris;
@@ -323,10 +323,10 @@ namespace RuntimeLightbaker.Gpu
             int staticDepth = Bvh.MaxDepth(data.bvhNodes);
             int dynDepth = dyn?.nodes != null ? Bvh.MaxDepth(dyn.nodes) : 0;
             data.bvhMaxDepth = Mathf.Max(staticDepth, dynDepth);
-            if (data.bvhMaxDepth + 1 >= 48)
+            if (data.bvhMaxDepth + 1 >= Bvh.SHADER_BVH_STACK)
             {
                 Debug.LogError($"[RuntimeLightbaker] Combined BVH depth {data.bvhMaxDepth} + dynamic root ≥ shader " +
-                               $"stack {48}: two-root traversal would OVERFLOW the shader's fixed stack (GPU TDR/UB " +
+                               $"stack {Bvh.SHADER_BVH_STACK}: two-root traversal would OVERFLOW the shader's fixed stack (GPU TDR/UB " +
                                $"on ANGLE — pushes are unconditional). Reduce dynamic mesh complexity, or raise " +
                                $"RLB_BVH_STACK (shader) + SHADER_BVH_STACK (C#) together.");
             }
@@ -336,19 +336,19 @@ namespace RuntimeLightbaker.Gpu
         private static void UploadStaticTexels(SceneGpuData data)
         {
             data.verts?.Dispose();
-            data.verts = DataTextureArray.Build("RLB_Verts", data.vertsTexels, TextureFormat.RGBAFloat, 2048);
+            data.verts = DataTextureArray.Build("RLB_Verts", data.vertsTexels, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
             data.normals?.Dispose();
-            data.normals = DataTextureArray.Build("RLB_Normals", data.normalsTexels, TextureFormat.RGBAFloat, 2048);
+            data.normals = DataTextureArray.Build("RLB_Normals", data.normalsTexels, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
             data.uv0?.Dispose();
-            data.uv0 = DataTextureArray.Build("RLB_UV0", data.uv0Texels, TextureFormat.RGBAFloat, 2048);
+            data.uv0 = DataTextureArray.Build("RLB_UV0", data.uv0Texels, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
             data.tris?.Dispose();
-            data.tris = DataTextureArray.Build("RLB_Tris", data.trisTexels, TextureFormat.RGBAFloat, 2048);
+            data.tris = DataTextureArray.Build("RLB_Tris", data.trisTexels, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
             data.bvh?.Dispose();
-            data.bvh = DataTextureArray.Build("RLB_BVH", data.bvhTexels, TextureFormat.RGBAFloat, 2048);
+            data.bvh = DataTextureArray.Build("RLB_BVH", data.bvhTexels, TextureFormat.RGBAFloat, DataTextureArray.DefaultPackWidth);
             data.dynRoot = -1;
             data.vertsTexels = data.normalsTexels = data.uv0Texels = data.trisTexels = data.bvhTexels = null;
-            if (data.bvhMaxDepth + 1 >= 48) /* depth was cached when the BVH was built */
-                Debug.LogError($"[RuntimeLightbaker] Combined BVH depth {data.bvhMaxDepth} ≥ shader stack {48}: " +
+            if (data.bvhMaxDepth + 1 >= Bvh.SHADER_BVH_STACK) /* depth was cached when the BVH was built */
+                Debug.LogError($"[RuntimeLightbaker] Combined BVH depth {data.bvhMaxDepth} ≥ shader stack {Bvh.SHADER_BVH_STACK}: " +
                                $"traversal would OVERFLOW (GPU TDR/UB on ANGLE). Reduce geometry, or raise " +
                                $"RLB_BVH_STACK (shader) + SHADER_BVH_STACK (C#).");
         }
@@ -540,7 +540,7 @@ namespace RuntimeLightbaker.Gpu
             var combined = BvhTlas.BuildAndSplice(blasList, triBaseList);
             int combinedDepth = combined != null ? Bvh.MaxDepth(combined) : 0;
             data.tlasFellBack = false;
-            if (combinedDepth + 1 >= 48)
+            if (combinedDepth + 1 >= Bvh.SHADER_BVH_STACK)
             {
                 // Fall back to the merged build so correctness never depends on the
                 // TLAS splicing path surviving an input.
