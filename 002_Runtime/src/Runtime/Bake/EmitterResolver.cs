@@ -9,7 +9,7 @@ namespace RuntimeLightbaker.Bake {
             if (shadowMode == EmissiveShadowMode.Off) return;
             float boost = Mathf.Max(0f, intensityMul);
             float ubase = 1f;
-            const float samePi = 1.1140846f;
+            const float areaLightScale = 1.1140846f;
             float strengthFactor = shadowMode == EmissiveShadowMode.OneCenterPoint ? 2f : 1f; // 2x radiance compensation for the single centre-point mode
             float spa = Mathf.Max(0.0001f, samplesPerAspect);
             int perEmitterCap = Mathf.Max(1, maxSamplesPerEmitter);
@@ -21,7 +21,7 @@ namespace RuntimeLightbaker.Bake {
                 if (em == null || !em.enabled || !em.gameObject.activeInHierarchy) continue;
                 if (!em.obbValid || em.obbs == null || em.obbs.Count == 0) { RLBEmissiveSurface.WarnOncePerProp(em.name, "no-emitter-box", $"[RuntimeLightbaker] RLBEmissiveSurface '{em.name}': no emitter box(es) — no readable emissive mesh on this object or its children (add a MeshFilter + mesh, or enable Read/Write). Skipped. [RLBEMIT]", em); continue; }
                 if (em.ObbStale()) refitStale++; // moved/scaled since the last refit and not re-fittable — emission at a stale transform
-                var col = (linear ? em.emissionColor.linear : em.emissionColor) * (Mathf.Max(0f, em.emissionIntensity) * ubase * boost * samePi * strengthFactor);
+                var col = (linear ? em.emissionColor.linear : em.emissionColor) * (Mathf.Max(0f, em.emissionIntensity) * ubase * boost * areaLightScale * strengthFactor);
                 if (col.maxColorComponent <= 1e-5f) continue;
                 if (col.maxColorComponent < minMax) minMax = col.maxColorComponent; if (col.maxColorComponent > maxMax) maxMax = col.maxColorComponent;
                 var obbs = em.obbs;
@@ -29,15 +29,14 @@ namespace RuntimeLightbaker.Bake {
                 for (int bi = 0; bi < obbs.Count; bi++) {
                     var obb = obbs[bi];
                     var axes = new[] { obb.axisX, obb.axisY, obb.axisZ }; var halves = new[] { obb.halfExtents.x, obb.halfExtents.y, obb.halfExtents.z };
-                    int mi = 0, lnxi = 1, nrmi = 2; // sort the three axis indices by half extent, smallest first
-                    if (halves[mi] > halves[lnxi]) { int swap = mi; mi = lnxi; lnxi = swap; }
-                    if (halves[lnxi] > halves[nrmi]) { int swap = lnxi; lnxi = nrmi; nrmi = swap; }
-                    if (halves[mi] > halves[lnxi]) { int swap = mi; mi = lnxi; lnxi = swap; }
-                    int shortI = mi, longI = lnxi, nrmI = nrmi;
-                    var lnDir = axes[nrmI].normalized;                             // strip length runs along the largest extent
-                    var nrmDir = axes[shortI].normalized;                            // emission normal = the thinnest extent
-                    float h = Mathf.Max(0f, halves[shortI]);
-                    float emitAreaW = 2f * Mathf.Max(0.0001f, halves[nrmI]), emitAreaH = 2f * Mathf.Max(0.0001f, halves[longI]); // emitting quad = the two larger extents
+                    int smallI = 0, midI = 1, largeI = 2; // sort the three axis indices by half extent, smallest first
+                    if (halves[smallI] > halves[midI]) { int swap = smallI; smallI = midI; midI = swap; }
+                    if (halves[midI] > halves[largeI]) { int swap = midI; midI = largeI; largeI = swap; }
+                    if (halves[smallI] > halves[midI]) { int swap = smallI; smallI = midI; midI = swap; }
+                    var lnDir = axes[largeI].normalized;                           // strip length runs along the largest extent
+                    var nrmDir = axes[smallI].normalized;                            // emission normal = the thinnest extent
+                    float h = Mathf.Max(0f, halves[smallI]);
+                    float emitAreaW = 2f * Mathf.Max(0.0001f, halves[largeI]), emitAreaH = 2f * Mathf.Max(0.0001f, halves[midI]); // emitting quad = the two larger extents
                     float aspect = emitAreaW / Mathf.Max(emitAreaH, 0.0001f);
                     int stripCount = shadowMode == EmissiveShadowMode.AdaptiveStrip
                         ? Mathf.Clamp(Mathf.RoundToInt(aspect / spa), 1, perEmitterCap) : 1;
