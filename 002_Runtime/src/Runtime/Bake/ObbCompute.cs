@@ -144,9 +144,9 @@ namespace RuntimeLightbaker.Bake
                 if (fy < ly) ly = fy; if (fy > hy) hy = fy;
                 if (fz < lz) lz = fz; if (fz > hz) hz = fz;
             }
-            double ex = Math.Max(EXT_FLOOR, (double)(hx - lx));
-            double ey = Math.Max(EXT_FLOOR, (double)(hy - ly));
-            double ez = Math.Max(EXT_FLOOR, (double)(hz - lz));
+            double ex = Math.Max(EXT_FLOOR, hx - lx);
+            double ey = Math.Max(EXT_FLOOR, hy - ly);
+            double ez = Math.Max(EXT_FLOOR, hz - lz);
             return ex * ey * ez;
         }
 
