@@ -75,8 +75,7 @@ namespace RuntimeLightbaker.Bake
             if (orchestrator == null) orchestrator = Object.FindFirstObjectByType<BakeOrchestrator>();
             if (orchestrator == null)
                 Debug.LogWarning("[RuntimeLightbaker] SceneChangeRebaker: no BakeOrchestrator found — assign one in the inspector. Auto-rebake inactive.");
-            bool _a, _b;
-            RescanEligible(out _a, out _b);
+            RescanEligible(out _, out _);
             SnapshotLights();
             _lastMutationVersion = orchestrator != null ? orchestrator.SceneMutationVersion : 0;
             float now = Time.realtimeSinceStartup;
@@ -111,10 +110,10 @@ namespace RuntimeLightbaker.Bake
                 }
                 int lcBefore = _lightCount;
                 RefreshLights();
-                bool turnedOffBrokeState = (directionalLightChange || anyLightChanges) && (_lightCount != lcBefore);
-                if (turnedOffBrokeState && logChangeSource)
+                bool lightCountChanged = (directionalLightChange || anyLightChanges) && (_lightCount != lcBefore);
+                if (lightCountChanged && logChangeSource)
                     Debug.Log($"[RuntimeLightbaker] SceneChangeRebaker TRIGGER: bake-relevant light COUNT changed {lcBefore}->{_lightCount} (a Light was added/removed/enabled/disabled). -> full rebake.");
-                if (turnedOffBrokeState)
+                if (lightCountChanged)
                 {
                     _lastChangeTime = now;
                     _pending = true;
