@@ -321,23 +321,23 @@ namespace RuntimeLightbaker.Demo
                 // Offset the car sideways from the centre line into the lane for its heading.
                 float lateral = Mathf.Min(roadWidth * 0.25f, roadWidth * 0.5f - carW * 0.5f - 0.15f);
 
-                float posM, posC; Vector3 fwd;
+                float posX, posZ; Vector3 fwd;
                 if (alongZ)
                 {
-                    posM = roadCoord + sign * lateral; posC = center; fwd = new Vector3(0f, 0f, sign);
+                    posX = roadCoord + sign * lateral; posZ = center; fwd = new Vector3(0f, 0f, sign);
                 }
                 else
                 {
-                    posC = roadCoord - sign * lateral; posM = center; fwd = new Vector3(sign, 0f, 0f);
+                    posZ = roadCoord - sign * lateral; posX = center; fwd = new Vector3(sign, 0f, 0f);
                 }
 
                 Rect foot = alongZ
-                    ? new Rect(posM - carW * 0.5f, posC - carLen * 0.5f, carW, carLen)
-                    : new Rect(posM - carLen * 0.5f, posC - carW * 0.5f, carLen, carW);
+                    ? new Rect(posX - carW * 0.5f, posZ - carLen * 0.5f, carW, carLen)
+                    : new Rect(posX - carLen * 0.5f, posZ - carW * 0.5f, carLen, carW);
                 if (Overlaps(foots, foot, 0.5f)) continue;   // 0.5 m clear gap between cars
                 foots.Add(foot);
 
-                BuildCar(new Vector3(posM, 0.07f, posC), fwd, carLen, carW, Pick(carColors));
+                BuildCar(new Vector3(posX, 0.07f, posZ), fwd, carLen, carW, Pick(carColors));
             }
         }
 
@@ -684,10 +684,10 @@ namespace RuntimeLightbaker.Demo
         private void FinishProp(Transform prop)
         {
             if (!addSelectable) return;
-            Bounds user = LocalPropBounds(prop);
+            Bounds bounds = LocalPropBounds(prop);
             var bc = prop.gameObject.AddComponent<BoxCollider>();
-            bc.center = user.center;
-            bc.size = Vector3.Max(user.size, new Vector3(0.02f, 0.02f, 0.02f));
+            bc.center = bounds.center;
+            bc.size = Vector3.Max(bounds.size, new Vector3(0.02f, 0.02f, 0.02f));
             prop.gameObject.AddComponent<RLBDemoSelectable>();
         }
 
@@ -710,7 +710,7 @@ namespace RuntimeLightbaker.Demo
             var filters = prop.GetComponentsInChildren<MeshFilter>(true);
             bool any = false;
             Vector3 lo = Vector3.positiveInfinity, hi = Vector3.negativeInfinity;
-            Matrix4x4 propToLocal = prop.worldToLocalMatrix;
+            Matrix4x4 worldToProp = prop.worldToLocalMatrix;
             for (int i = 0; i < filters.Length; i++)
             {
                 Mesh mesh = filters[i].sharedMesh;
@@ -718,15 +718,15 @@ namespace RuntimeLightbaker.Demo
                 // Conservative: enclose all 8 corners of the mesh's AABB, transformed into
                 // the prop's local frame — exact under any rotation, never under-covering.
                 Vector3 mc = mesh.bounds.center, me = mesh.bounds.extents;
-                Matrix4x4 meshToProp = propToLocal * filters[i].transform.localToWorldMatrix;
+                Matrix4x4 meshToProp = worldToProp * filters[i].transform.localToWorldMatrix;
                 for (int corner = 0; corner < 8; corner++)
                 {
                     Vector3 mp = mc + new Vector3((corner & 1) == 0 ? -me.x : me.x,
                                                   (corner & 2) == 0 ? -me.y : me.y,
                                                   (corner & 4) == 0 ? -me.z : me.z);
-                    Vector3 wp = meshToProp.MultiplyPoint3x4(mp);
-                    lo = Vector3.Min(lo, wp);
-                    hi = Vector3.Max(hi, wp);
+                    Vector3 pp = meshToProp.MultiplyPoint3x4(mp);
+                    lo = Vector3.Min(lo, pp);
+                    hi = Vector3.Max(hi, pp);
                     any = true;
                 }
             }
