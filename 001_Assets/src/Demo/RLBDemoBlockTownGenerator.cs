@@ -543,8 +543,7 @@ namespace RuntimeLightbaker.Demo
             m = new Material(sh);
             m.name = "WindowLit_" + ColorUtility.ToHtmlStringRGB(c);
             if (m.HasProperty("_Color")) m.SetColor("_Color", c);      // full base colour
-            Color emAttr = c * Mathf.Max(0f, litWindowGlow);
-            if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", emAttr);
+            if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", c * Mathf.Max(0f, litWindowGlow));
             m.globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
             s_litMats[c] = m;
             return m;
