@@ -101,14 +101,14 @@ namespace RuntimeLightbaker.Bake {
 
         // Period fallback: the longest of the highest-possible period, the app's own frame cap and the
         // display refresh period.
-        public static float EffectivePeriodMs(PerformanceProfile _tier, out PeriodSource src)
+        public static float EffectivePeriodMs(PerformanceProfile tier, out PeriodSource src)
         {
             src = PeriodSource.HighestPossible;
             float fallback = HighestPossibleFallbackMs;
             int app = Application.targetFrameRate;
-            if (app > 0 && EmergencyMs / app > fallback) { fallback = EmergencyMs / app; src = PeriodSource.AppCapped; }
+            if (app > 0 && 1000f / app > fallback) { fallback = 1000f / app; src = PeriodSource.AppCapped; }
             float vsync = DisplayRefreshHz();
-            if (vsync > 1f && EmergencyMs / vsync > fallback) { fallback = EmergencyMs / vsync; src = PeriodSource.VsyncCapped; }
+            if (vsync > 1f && 1000f / vsync > fallback) { fallback = 1000f / vsync; src = PeriodSource.VsyncCapped; }
             return fallback;
         }
 
@@ -317,7 +317,7 @@ namespace RuntimeLightbaker.Bake {
                 if (!_appLimitWarned)
                 {
                     _appLimitWarned = true;
-                    float appFps = EmergencyMs / Mathf.Max(1f, mean);   // mean at 1 tile ≈ the app's own frame cost
+                    float appFps = 1000f / Mathf.Max(1f, mean);   // mean at 1 tile ≈ the app's own frame cost
                     if (_target == PerformanceProfile.Background)
                         RlbLog.Trace($"[RuntimeLightbaker] Highest Possible: the game is already using its whole frame (~{appFps:F0} fps), " +
                             $"so the bake is trickling at {MinTiles} tile/frame — expected for this setting. Pick a numeric Target FPS " +
@@ -371,7 +371,7 @@ namespace RuntimeLightbaker.Bake {
             _lastGood[_phaseIx] = _tiles;
             if (_settleLogged) return;
             _settleLogged = true;
-            float hz = _meanN > 0 ? EmergencyMs / Mathf.Max(1f, _sum / _meanN) : 0f;
+            float hz = _meanN > 0 ? 1000f / Mathf.Max(1f, _sum / _meanN) : 0f;
             Debug.Log($"[RuntimeLightbaker] {(_phaseIx == 0 ? "Baseline" : "Refinement")} pacing SETTLED at {_tiles} tiles/frame " +
                 $"for target {_target} (~{hz:F0} fps measured, {_kMsPerTile:F3} ms/tile, app {_appMs:F1} ms). [RLBPACE]");
         }
