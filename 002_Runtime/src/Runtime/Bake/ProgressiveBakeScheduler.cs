@@ -91,13 +91,13 @@ namespace RuntimeLightbaker.Bake
             {
                 var pl = _placements[pi];
                 // Inner, not full — see the _tiles comment.
-                var full = pl.innerTexels;
-                for (int ty = full.y; ty < full.yMax; ty += _tileSize)
+                var inner = pl.innerTexels;
+                for (int ty = inner.y; ty < inner.yMax; ty += _tileSize)
                 {
-                    int th = Mathf.Min(_tileSize, full.yMax - ty);
-                    for (int tx = full.x; tx < full.xMax; tx += _tileSize)
+                    int th = Mathf.Min(_tileSize, inner.yMax - ty);
+                    for (int tx = inner.x; tx < inner.xMax; tx += _tileSize)
                     {
-                        int tw = Mathf.Min(_tileSize, full.xMax - tx);
+                        int tw = Mathf.Min(_tileSize, inner.xMax - tx);
                         _tiles.Add(new TileJob { atlasIndex = pl.atlasIndex, tile = new RectInt(tx, ty, tw, th), placementIndex = pi });
                     }
                 }
@@ -166,10 +166,10 @@ namespace RuntimeLightbaker.Bake
         {
             if (_pacer != null)
             {
-                bool safeActive = UnityEngine.Application.isFocused;
+                bool focused = UnityEngine.Application.isFocused;
                 float periodMs = BakePacer.EffectivePeriodMs(_activeTarget, out BakePacer.PeriodSource periodSrc);
                 _pacer.NotePeriodSource(periodSrc);
-                int cap = _pacer.BeginFrame(UnityEngine.Time.unscaledDeltaTime * 1000f, UnityEngine.Time.frameCount, safeActive, periodMs, UnityEngine.Time.unscaledTime);
+                int cap = _pacer.BeginFrame(UnityEngine.Time.unscaledDeltaTime * 1000f, UnityEngine.Time.frameCount, focused, periodMs, UnityEngine.Time.unscaledTime);
                 int dispatched = 0;
                 bool truncated = false;
                 try { PumpInner(cap, ref dispatched, ref truncated); } finally { _pacer?.EndFrame(cap, dispatched, truncated); }
