@@ -13,7 +13,7 @@ namespace RuntimeLightbaker.Bake
         MaterialPropertyBlock _copyDirMpb;// AccumCopy for the aux directional buffer
         BakeAtlas _batchAtlas;            // targets the current MPBs were baked for
         bool _directional;                // RLB_DIR_ACCUM on; auxiliary buffer bound as MRT1
-        int _tilesDispatched;             // #14 bake stats
+        int _tilesDispatched;             // bake stats
         long _texelSamplesDispatched;
         bool _resetWarned;                // one-shot warning when the WebGL sample-count reset is unavailable
 
@@ -99,7 +99,7 @@ namespace RuntimeLightbaker.Bake
                         MaterialPropertyBlock copyDirMpb)
         {
             var rect = new Rect(tile.x, tile.y, tile.width, tile.height);
-            // MRT (#19): color→AccumWrite, direction→DirAccumWrite, one draw, one
+            // MRT: color→AccumWrite, direction→DirAccumWrite, one draw, one
             // viewport. Needs an aux buffer; otherwise plain AccumWrite.
             bool mrt = _directional && atlas.HasDirAccum;
             if (mrt)
@@ -177,7 +177,7 @@ namespace RuntimeLightbaker.Bake
             Graphics.ExecuteCommandBuffer(_cmd);
         }
 
-        // ---- batched mode (#4) ------------------------------------------------
+        // ---- batched mode ------------------------------------------------
         // MaterialPropertyBlocks are rebuilt only when the atlas changes within a
         // batch; each tile then only records its draw and copy.
         public void BeginBatch(in BakeShadeParams p, int passIndex)
