@@ -37,7 +37,7 @@ namespace RuntimeLightbaker.Bake {
             _cs.SetFloat("_RLB_FireflyClamp", p.fireflyClamp > 0f ? p.fireflyClamp : 65504f);
             _cs.SetFloat("_RLB_ColorBleedIntensity", Mathf.Max(0f, p.colorBleedIntensity));
             _cs.SetFloat("_RLB_ColorBleedSaturation", Mathf.Max(0f, p.colorBleedSaturation));
-            _cs.SetFloat("_RLB_PassIndex", (float)passIndex);
+            _cs.SetFloat("_RLB_PassIndex", passIndex);
             _cs.SetFloat("_RLB_BakeDebug", p.bakeDebug);
             _cs.SetFloat("_RLB_LightCullEps", Mathf.Max(0f, p.lightCullThreshold));
             _cs.SetFloat("_RLB_FreezeEps", Mathf.Max(0f, p.freezeEps));
@@ -59,9 +59,9 @@ namespace RuntimeLightbaker.Bake {
                 _cmd.SetComputeBufferParam(_cs, _batchKernel, "_RLB_AccumState", atlas.accumState);
                 if (_batchIsDir) _cmd.SetComputeBufferParam(_cs, _batchKernel, "_RLB_DirAccumState", atlas.dirAccumState);
             }
-            var tArr = new Vector4(tile.x, tile.y, tile.width, tile.height);
-            for (int i = 0; i < _tileCount; i++) if (_tileArr[i] == tArr) { FlushTiles(); break; } // same rect twice in one batch — flush so it lands in its own dispatch
-            _tileArr[_tileCount++] = tArr;
+            var rect = new Vector4(tile.x, tile.y, tile.width, tile.height);
+            for (int i = 0; i < _tileCount; i++) if (_tileArr[i] == rect) { FlushTiles(); break; } // same rect twice in one batch — flush so it lands in its own dispatch
+            _tileArr[_tileCount++] = rect;
             if (tile.width > _tileMaxW) _tileMaxW = tile.width; if (tile.height > _tileMaxH) _tileMaxH = tile.height; // dispatch covers the batch's largest tile extent
             if (_tileCount >= MaxTilesPerDispatch) FlushTiles(); // array full → dispatch everything so far, keep accumulating into the same batch
         }
