@@ -51,10 +51,10 @@ namespace RuntimeLightbaker.Bake {
         /// Per-cube tile edge implied by the per-tile traversal cap and the bake shape.
         /// </summary>
         public int TileSize(int resolution) {
-            float per = Mathf.Max(1f, shade.lightCount);
+            float lights = Mathf.Max(1f, shade.lightCount);
             float maxBounces = Mathf.Max(1f, shade.maxBounces);
             // Per-light direct work + per-bounce (ambient trace + per-light occlusion traces).
-            float totalWorkPerPixel = per + maxBounces * (1f + per * 2f);
+            float totalWorkPerPixel = lights + maxBounces * (1f + lights * 2f);
             int size = Mathf.FloorToInt(Mathf.Sqrt((Mathf.Max(1, maxTraversalsPerTile) / totalWorkPerPixel)));
             return Mathf.Clamp(size, 16, System.Math.Max(16, resolution));
         }
