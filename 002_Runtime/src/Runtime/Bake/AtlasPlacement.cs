@@ -1,10 +1,3 @@
-using System.Runtime.CompilerServices;
-using RuntimeLightbaker.Accel;
-using Unity.Jobs;
-using UnityEngine;
-using UnityEngine.Rendering;
-using Bvh = RuntimeLightbaker.Accel.Bvh;
-
 namespace RuntimeLightbaker.Bake
 {
     public struct AtlasPlacement
