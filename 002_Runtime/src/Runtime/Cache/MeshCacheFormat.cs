@@ -35,16 +35,16 @@ namespace RuntimeLightbaker.Cache
             for (int i = 0; i < name.Length; i++)
             {
                 char ch = name[i];
-                H(ref h, (byte)(ch & 0xFF));
-                H(ref h, (byte)(ch >> 8));
+                HashByte(ref h, (byte)(ch & 0xFF));
+                HashByte(ref h, (byte)(ch >> 8));
             }
-            HI(ref h, mesh.vertexCount);
-            HI(ref h, mesh.subMeshCount);
-            HI(ref h, mesh.vertexAttributeCount);
-            for (int s = 0; s < mesh.subMeshCount; s++) HI(ref h, (int)mesh.GetIndexCount(s));
+            HashInt(ref h, mesh.vertexCount);
+            HashInt(ref h, mesh.subMeshCount);
+            HashInt(ref h, mesh.vertexAttributeCount);
+            for (int s = 0; s < mesh.subMeshCount; s++) HashInt(ref h, (int)mesh.GetIndexCount(s));
             var b = mesh.bounds;
-            HI(ref h, Q(b.center.x)); HI(ref h, Q(b.center.y)); HI(ref h, Q(b.center.z));
-            HI(ref h, Q(b.extents.x)); HI(ref h, Q(b.extents.y)); HI(ref h, Q(b.extents.z));
+            HashInt(ref h, Quantize(b.center.x)); HashInt(ref h, Quantize(b.center.y)); HashInt(ref h, Quantize(b.center.z));
+            HashInt(ref h, Quantize(b.extents.x)); HashInt(ref h, Quantize(b.extents.y)); HashInt(ref h, Quantize(b.extents.z));
             return h;
         }
 
@@ -62,13 +62,13 @@ namespace RuntimeLightbaker.Cache
         public static string ResourceLoadPath(ulong fingerprint)
             => (Subfolder + "/" + fingerprint.ToString("x16"));
 
-        static void H(ref ulong h, byte b) { h = (h ^ b) * FnvPrime; }
+        static void HashByte(ref ulong h, byte b) { h = (h ^ b) * FnvPrime; }
 
-        static void HI(ref ulong h, int v) { H(ref h, (byte)v); H(ref h, (byte)(v >> 8)); H(ref h, (byte)(v >> 16)); H(ref h, (byte)(v >> 24)); }
+        static void HashInt(ref ulong h, int v) { HashByte(ref h, (byte)v); HashByte(ref h, (byte)(v >> 8)); HashByte(ref h, (byte)(v >> 16)); HashByte(ref h, (byte)(v >> 24)); }
 
         // Quantize to 1/1024 so a 1-bit mantissa difference between otherwise identical meshes
         // does not change the key — keeps the editor write and the player read in agreement.
-        static int Q(float f) => Mathf.RoundToInt(f * 1024f);
+        static int Quantize(float f) => Mathf.RoundToInt(f * 1024f);
 
         public static byte[] Serialize(CachedMesh m, ulong fingerprint)
         {
