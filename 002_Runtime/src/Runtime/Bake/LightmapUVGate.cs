@@ -50,11 +50,11 @@ namespace RuntimeLightbaker.Bake
                 var tri = tris[i];
                 if (tri.Item1 >= uv0.Length || tri.Item2 >= uv0.Length || tri.Item3 >= uv0.Length) continue;
                 Vector2 a = uv0[tri.Item1], b = uv0[tri.Item2], c = uv0[tri.Item3];
-                float tw = 0.5f * ((b.x - a.x) * (c.y - a.y) - (c.x - a.x) * (b.y - a.y));
-                float t = Mathf.Abs(tw);
+                float signedArea = 0.5f * ((b.x - a.x) * (c.y - a.y) - (c.x - a.x) * (b.y - a.y));
+                float t = Mathf.Abs(signedArea);
                 if (t < 1e-9f) continue;
                 area += t;
-                if (tw > 0) ccw++; else cw++;
+                if (signedArea > 0) ccw++; else cw++;
             }
             if (area < MinCoveredArea)
             {
