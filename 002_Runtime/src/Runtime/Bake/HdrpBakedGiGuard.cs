@@ -184,8 +184,7 @@ namespace RuntimeLightbaker.Bake
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             var ovStateProp = pType.GetProperty("overrideState",
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-            var vObj = valProp?.GetValue(param);
-            if (vObj is not bool valueB) return null;
+            if (valProp?.GetValue(param) is not bool valueB) return null;
             bool ovState = true;
             if (ovStateProp?.GetValue(param) is bool ovB) ovState = ovB;
             return valueB && ovState;
