@@ -32,7 +32,7 @@ namespace RuntimeLightbaker.Tests
         {
             shade = BakeShadeParams.Default; shade.maxBounces = 3; shade.lightCount = 100;
             var bp = BakeProfile.FromPerformanceProfile(PP.Fast, shade, false);
-            bp.convergencePasses = passes; bp.fieldsPerFrame = fpf; bp.maxFrameMs = 1e6f;
+            bp.convergencePasses = passes; bp.tilesPerFrame = fpf; bp.maxFrameMs = 1e6f;
             return bp;
         }
 

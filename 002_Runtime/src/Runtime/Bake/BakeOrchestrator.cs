@@ -353,7 +353,7 @@ namespace RuntimeLightbaker.Bake
                     pacer.LogPhaseSummary("Baseline");
                     b.scheduler.RetargetFps(profile.refinementProfile, 1, "refinement");
                     BakeProfile rbp = BakeProfile.FromPerformanceProfile(profile.refinementProfile, refineShade, compute);
-                    b.scheduler.SetFrameBudget(rbp.fieldsPerFrame, rbp.maxFrameMs);
+                    b.scheduler.SetFrameBudget(rbp.tilesPerFrame, rbp.maxFrameMs);
                     foreach (BakeAtlas a in b.atlases) b.pass.ResetSampleCounts(a);
                 }
                 if (profile.uvJitterSupersample)

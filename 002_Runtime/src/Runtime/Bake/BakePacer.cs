@@ -153,7 +153,7 @@ namespace RuntimeLightbaker.Bake {
         }
 
         int TierTiles(PerformanceProfile tier)
-            => Mathf.Clamp(BakeProfile.FromPerformanceProfile(tier, default, ComputePath).fieldsPerFrame, MinTiles, MaxTiles);
+            => Mathf.Clamp(BakeProfile.FromPerformanceProfile(tier, default, ComputePath).tilesPerFrame, MinTiles, MaxTiles);
 
         public void NoteResume()
         {

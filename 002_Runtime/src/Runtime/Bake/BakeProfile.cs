@@ -6,7 +6,7 @@ namespace RuntimeLightbaker.Bake {
     /// </summary>
     public struct BakeProfile {
         public int convergencePasses;
-        public int fieldsPerFrame;
+        public int tilesPerFrame;
         public int maxTraversalsPerTile;
         public float maxFrameMs;
         public int paddingTexels;
@@ -31,7 +31,7 @@ namespace RuntimeLightbaker.Bake {
                 _                                 => (computePath ?  5  :  2,  120000,  3f),  // Background
             };
             return new BakeProfile {
-                fieldsPerFrame = fpf,
+                tilesPerFrame = fpf,
                 maxTraversalsPerTile = maxTot,
                 maxFrameMs = computePath ? SubmitBudgetMs : ms,
                 paddingTexels = PaddingTexels, frameBudgetMs = IngestBudgetMsFor(p), shade = shade,

@@ -15,7 +15,7 @@ namespace RuntimeLightbaker.Bake
     ///
     /// When a <see cref="BakePacer"/> is supplied, each pump's tile cap comes from
     /// the pacer's per-frame budget; without one the profile's fixed
-    /// <c>fieldsPerFrame</c> is used.
+    /// <c>tilesPerFrame</c> is used.
     ///
     /// Structurally: pass index is the OUTER loop over a fixed tile list, and
     /// each run of dispatches within one pump is bracketed by
@@ -145,9 +145,9 @@ namespace RuntimeLightbaker.Bake
         }
 
         /// <summary>Apply a new per-frame fields/ms budget mid-bake — the next pump uses it.</summary>
-        public void SetFrameBudget(int fieldsPerFrame, float maxFrameMs)
+        public void SetFrameBudget(int tilesPerFrame, float maxFrameMs)
         {
-            _profile.fieldsPerFrame = Mathf.Max(1, fieldsPerFrame);
+            _profile.tilesPerFrame = Mathf.Max(1, tilesPerFrame);
             _profile.maxFrameMs = Mathf.Max(1f, maxFrameMs);
         }
 
@@ -159,7 +159,7 @@ namespace RuntimeLightbaker.Bake
         }
 
         /// <summary>
-        /// Pump up to the per-frame tile cap (from the pacer, or the profile's fixed <c>fieldsPerFrame</c> without one)
+        /// Pump up to the per-frame tile cap (from the pacer, or the profile's fixed <c>tilesPerFrame</c> without one)
         /// of work, then return. Call once per frame from main-thread code only — this class holds no locks of its own.
         /// </summary>
         public void Pump()
@@ -176,7 +176,7 @@ namespace RuntimeLightbaker.Bake
             }
             else // no pacer → fixed budget
             {
-                int cap = Mathf.Max(1, _profile.fieldsPerFrame);
+                int cap = Mathf.Max(1, _profile.tilesPerFrame);
                 int dispatched = 0;
                 bool truncated = false;
                 PumpInner(cap, ref dispatched, ref truncated);
